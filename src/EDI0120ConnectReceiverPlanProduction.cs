@@ -27,18 +27,18 @@ namespace RecceNotesPcViewerEditor
             var explicitSegment = FindExplicitSegment(segments, annotationIndex)?.Segment;
             if (explicitSegment is not null)
             {
-                return MainWindow.GetString(explicitSegment, "value");
+                return JsonNodeValueService.GetString(explicitSegment, "value");
             }
 
             // Slot 1 never comes from an implicit suffix; without an explicit segment it falls
             // back to the note's manualSuffix.
             if (annotationIndex == 1)
             {
-                return MainWindow.GetString(note, "manualSuffix");
+                return JsonNodeValueService.GetString(note, "manualSuffix");
             }
 
             var implicitSegment = FindImplicitSegment(segments, annotationIndex)?.Segment;
-            return implicitSegment is null ? string.Empty : MainWindow.GetString(implicitSegment, "value");
+            return implicitSegment is null ? string.Empty : JsonNodeValueService.GetString(implicitSegment, "value");
         }
 
         internal static (int Index, JsonObject Segment)? FindExplicitSegment(JsonArray? segments, int annotationIndex)
@@ -53,7 +53,7 @@ namespace RecceNotesPcViewerEditor
                 // Only segments whose role is "suffix", compared without regard to case, can carry
                 // an annotation; other entries and non-object entries are skipped.
                 if (segments[index] is not JsonObject segment ||
-                    !MainWindow.GetString(segment, "role").Equals("suffix", StringComparison.OrdinalIgnoreCase))
+                    !JsonNodeValueService.GetString(segment, "role").Equals("suffix", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -85,7 +85,7 @@ namespace RecceNotesPcViewerEditor
             for (var index = 0; index < segments.Count; index++)
             {
                 if (segments[index] is not JsonObject segment ||
-                    !MainWindow.GetString(segment, "role").Equals("suffix", StringComparison.OrdinalIgnoreCase))
+                    !JsonNodeValueService.GetString(segment, "role").Equals("suffix", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -158,7 +158,7 @@ namespace RecceNotesPcViewerEditor
             // containing "suffix1" gives 1.
             foreach (var key in new[] { "field", "key", "name", "id", "target", "slot" })
             {
-                var raw = MainWindow.GetString(segment, key)
+                var raw = JsonNodeValueService.GetString(segment, key)
                     .Replace("_", "", StringComparison.Ordinal)
                     .Replace("-", "", StringComparison.Ordinal)
                     .Replace(" ", "", StringComparison.Ordinal);

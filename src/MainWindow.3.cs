@@ -19,24 +19,6 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using ZXing;
 using ZXing.Common;
-using ZXing.Windows.Compatibility;
-using RecceNotesPcViewerEditor.Core.Audio;
-using RecceNotesPcViewerEditor.Core.Download;
-using RecceNotesPcViewerEditor.Core.Geo;
-using RecceNotesPcViewerEditor.Core.Models;
-using RecceNotesPcViewerEditor.Core.Notebook;
-using RecceNotesPcViewerEditor.Core.Japan;
-using RecceNotesPcViewerEditor.Core.PdfOut;
-using RecceNotesPcViewerEditor.Core.Profiles;
-using RecceNotesPcViewerEditor.Core.Status;
-using RecceNotesPcViewerEditor.Core.Sync;
-using RecceNotesPcViewerEditor.Core.Timeline;
-using RecceNotesPcViewerEditor.Core.TabletData;
-using RecceNotesPcViewerEditor.Core.AgendaParalela;
-using RecceNotesPcViewerEditor.Core.Session;
-using RecceNotesPcViewerEditor.Core.Tablet;
-using RecceNotesPcViewerEditor.Core.Video;
-using RecceNotesPcViewerEditor.Core.Waypoints;
 
 namespace RecceNotesPcViewerEditor
 {

@@ -16,10 +16,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using RecceNotesPcViewerEditor.Import;
-using RecceNotesPcViewerEditor.Media;
-using RecceNotesPcViewerEditor.Reccepack;
-using RecceNotesPcViewerEditor.Wpfc;
 
 namespace RecceNotesPcViewerEditor
 {

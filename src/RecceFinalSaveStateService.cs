@@ -52,7 +52,7 @@ internal static class RecceFinalSaveStateService
         var activeNotesInOrder = notes
             .OfType<JsonObject>()
             .Where(note => !RecceAndroidDeleteStateAdapter.ReadPcDeletedState(note))
-            .OrderBy(note => MainWindow.GetInt(note, "order", 0))
+            .OrderBy(note => JsonNodeValueService.GetInt(note, "order", 0))
             .Select(note => (JsonObject)note.DeepClone())
             .ToList();
 

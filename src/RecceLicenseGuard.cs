@@ -195,6 +195,14 @@ internal sealed class RecceLicenseExplicitDenyException : Exception
     }
 }
 
+internal enum RecceLicensedAction
+{
+    ReceiveRecce,
+    ViewProject,
+    EditProject,
+    SaveProject
+}
+
 internal static class RecceLicenseGate
 {
     internal const int DemoMaxRallies = 1;

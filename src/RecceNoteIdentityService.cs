@@ -20,7 +20,7 @@ internal static class RecceNoteIdentityService
                 .SelectMany(classification => classification["notes"] as JsonArray is { } notes ?
                     notes.OfType<JsonObject>() :
                     [])
-                .Select(note => long.TryParse(MainWindow.GetString(note, "id", string.Empty), NumberStyles.Integer, CultureInfo.InvariantCulture, out var id) ? id : 0L)
+                .Select(note => long.TryParse(JsonNodeValueService.GetString(note, "id", string.Empty), NumberStyles.Integer, CultureInfo.InvariantCulture, out var id) ? id : 0L)
                 .DefaultIfEmpty(0L)
                 .Max();
 

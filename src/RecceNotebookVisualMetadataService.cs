@@ -68,7 +68,7 @@ internal static class RecceNotebookVisualMetadataService
             // Notes are checked in order value, not storage order; notes without order sort as 0
             // and keep their relative storage order.
             var orderedNotes = storedNotes.OfType<JsonObject>()
-                .OrderBy(note => MainWindow.GetInt(note, "order", 0))
+                .OrderBy(note => JsonNodeValueService.GetInt(note, "order", 0))
                 .ToList();
             var previousContinuous = false;
             for (var index = 0; index < orderedNotes.Count; index++)
@@ -153,7 +153,7 @@ internal static class RecceNotebookVisualMetadataService
 
     private static string Describe(JsonObject note, int index)
     {
-        var id = MainWindow.GetString(note, "id", string.Empty);
+        var id = JsonNodeValueService.GetString(note, "id", string.Empty);
         // Positions are reported one-based because the index is zero-based.
         return string.IsNullOrWhiteSpace(id)
             ? "na posição " + (index + 1).ToString(System.Globalization.CultureInfo.InvariantCulture)

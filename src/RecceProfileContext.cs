@@ -82,7 +82,7 @@ public sealed class RecceProfileContext
     {
         // The format tag is compared case-insensitively. Any other value, or a missing tag,
         // rejects the file before anything else is read.
-        if (!MainWindow.GetString(root, "format", "").Equals("reccenotes.settingsProfile", StringComparison.OrdinalIgnoreCase))
+        if (!JsonNodeValueService.GetString(root, "format", "").Equals("reccenotes.settingsProfile", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("O ficheiro não tem formato reccenotes.settingsProfile.");
 
         var profile = root["profile"] as JsonObject
@@ -105,13 +105,13 @@ public sealed class RecceProfileContext
         {
             foreach (var node in gradesNode.OfType<JsonObject>())
             {
-                var name = MainWindow.GetString(node, "name", "");
+                var name = JsonNodeValueService.GetString(node, "name", "");
                 if (string.IsNullOrWhiteSpace(name))
                     continue;
-                var min = MainWindow.GetDouble(node, "min") ?? 0;
+                var min = JsonNodeValueService.GetDouble(node, "min") ?? 0;
                 // A missing max collapses the rule to the single angle at min. A missing min makes
                 // it 0.
-                var max = MainWindow.GetDouble(node, "max") ?? min;
+                var max = JsonNodeValueService.GetDouble(node, "max") ?? min;
                 grades.Add(new RecceGradeRule(name, min, max));
             }
         }
@@ -145,13 +145,13 @@ public sealed class RecceProfileContext
         }
 
         return new RecceProfileContext(
-            MainWindow.GetString(profile, "profileName", "Perfil RecceNotes"),
-            MainWindow.GetString(style, "leftLabel", "L"),
-            MainWindow.GetString(style, "rightLabel", "R"),
-            MainWindow.GetInt(distance ?? settings ?? new JsonObject(), "distanceIncrementMeters", 1),
-            MainWindow.GetString(capture ?? settings, "straightIndicatorText", MainWindow.GetString(settings, "straightDisplayToken", "↑")),
-            MainWindow.GetString(startEnd ?? settings, "startLabelText", "START"),
-            MainWindow.GetString(startEnd ?? settings, "endLabelText", "END"),
+            JsonNodeValueService.GetString(profile, "profileName", "Perfil RecceNotes"),
+            JsonNodeValueService.GetString(style, "leftLabel", "L"),
+            JsonNodeValueService.GetString(style, "rightLabel", "R"),
+            JsonNodeValueService.GetInt(distance ?? settings ?? new JsonObject(), "distanceIncrementMeters", 1),
+            JsonNodeValueService.GetString(capture ?? settings, "straightIndicatorText", JsonNodeValueService.GetString(settings, "straightDisplayToken", "↑")),
+            JsonNodeValueService.GetString(startEnd ?? settings, "startLabelText", "START"),
+            JsonNodeValueService.GetString(startEnd ?? settings, "endLabelText", "END"),
             grades,
             symbols,
             buttons,
@@ -347,7 +347,7 @@ public sealed class RecceProfileContext
         // priority over element and point lists.
         foreach (var key in new[] { "pathData", "svgPath", "path", "d" })
         {
-            var direct = MainWindow.GetString(obj, key, "");
+            var direct = JsonNodeValueService.GetString(obj, key, "");
             if (!string.IsNullOrWhiteSpace(direct))
                 return direct.Trim();
         }
@@ -392,7 +392,7 @@ public sealed class RecceProfileContext
             if (element is not JsonObject obj)
                 continue;
 
-            var direct = MainWindow.GetString(obj, "pathData", MainWindow.GetString(obj, "svgPath", MainWindow.GetString(obj, "path", MainWindow.GetString(obj, "d", ""))));
+            var direct = JsonNodeValueService.GetString(obj, "pathData", JsonNodeValueService.GetString(obj, "svgPath", JsonNodeValueService.GetString(obj, "path", JsonNodeValueService.GetString(obj, "d", ""))));
             if (!string.IsNullOrWhiteSpace(direct))
             {
                 paths.Add(direct.Trim());
@@ -426,8 +426,8 @@ public sealed class RecceProfileContext
         {
             if (point is JsonObject o)
             {
-                double? x = MainWindow.GetDouble(o, "x") ?? MainWindow.GetDouble(o, "px") ?? MainWindow.GetDouble(o, "nx") ?? MainWindow.GetDouble(o, "xNorm") ?? MainWindow.GetDouble(o, "xNormalized") ?? MainWindow.GetDouble(o, "xPercent");
-                double? y = MainWindow.GetDouble(o, "y") ?? MainWindow.GetDouble(o, "py") ?? MainWindow.GetDouble(o, "ny") ?? MainWindow.GetDouble(o, "yNorm") ?? MainWindow.GetDouble(o, "yNormalized") ?? MainWindow.GetDouble(o, "yPercent");
+                double? x = JsonNodeValueService.GetDouble(o, "x") ?? JsonNodeValueService.GetDouble(o, "px") ?? JsonNodeValueService.GetDouble(o, "nx") ?? JsonNodeValueService.GetDouble(o, "xNorm") ?? JsonNodeValueService.GetDouble(o, "xNormalized") ?? JsonNodeValueService.GetDouble(o, "xPercent");
+                double? y = JsonNodeValueService.GetDouble(o, "y") ?? JsonNodeValueService.GetDouble(o, "py") ?? JsonNodeValueService.GetDouble(o, "ny") ?? JsonNodeValueService.GetDouble(o, "yNorm") ?? JsonNodeValueService.GetDouble(o, "yNormalized") ?? JsonNodeValueService.GetDouble(o, "yPercent");
                 if (x.HasValue && y.HasValue)
                 {
                     var xx = x.Value; var yy = y.Value;
@@ -478,15 +478,15 @@ public sealed class RecceProfileContext
         var existingIds = new HashSet<string>(buttons.Select(b => b.Id), StringComparer.OrdinalIgnoreCase);
         foreach (var node in arr.OfType<JsonObject>())
         {
-            var id = MainWindow.GetString(node, "id", "");
+            var id = JsonNodeValueService.GetString(node, "id", "");
             if (string.IsNullOrWhiteSpace(id) || existingIds.Contains(id))
                 continue;
-            var label = MainWindow.GetString(node, "labelOverride", MainWindow.GetString(node, "label", MainWindow.GetString(node, "token", id)));
-            var token = MainWindow.GetString(node, "token", "");
-            var symbolId = MainWindow.GetString(node, "symbolId", "");
+            var label = JsonNodeValueService.GetString(node, "labelOverride", JsonNodeValueService.GetString(node, "label", JsonNodeValueService.GetString(node, "token", id)));
+            var token = JsonNodeValueService.GetString(node, "token", "");
+            var symbolId = JsonNodeValueService.GetString(node, "symbolId", "");
             // The default slot is the list position at the time of reading. For the third button
             // added that is 3, even when it collides with an explicit slot set elsewhere.
-            var slot = MainWindow.GetInt(node, "slot", buttons.Count + 1);
+            var slot = JsonNodeValueService.GetInt(node, "slot", buttons.Count + 1);
             buttons.Add(new RecceQuickButton(id, slot, label, token, symbolId));
             existingIds.Add(id);
         }

@@ -177,7 +177,7 @@ namespace RecceNotesPcViewerEditor
 
             foreach (var key in new[] { "name", "stageName", "stageNumber", "stageDate", "createdAt", "distance", "stageDistance" })
             {
-                if (!string.IsNullOrWhiteSpace(MainWindow.GetString(classification, key, "")))
+                if (!string.IsNullOrWhiteSpace(JsonNodeValueService.GetString(classification, key, "")))
                 {
                     return true;
                 }

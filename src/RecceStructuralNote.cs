@@ -399,7 +399,7 @@ internal static class RecceStructuralNotePolicy
         // active notes, ordered by "order".
         List<JsonObject> active = all
             .Where(note => !RecceAndroidDeleteStateAdapter.ReadPcDeletedState(note))
-            .OrderBy(note => MainWindow.GetInt(note, "order", 0))
+            .OrderBy(note => JsonNodeValueService.GetInt(note, "order", 0))
             .ToList();
         List<JsonObject> starts = active.Where(IsStart).ToList();
         List<JsonObject> ends = active.Where(IsEnd).ToList();
@@ -424,9 +424,9 @@ internal static class RecceStructuralNoteStorageService
         // Structural notes never carry direction or a visible direction flag. The flag is reset
         // whenever it is missing, non-boolean or true. The method returns whether anything was
         // rewritten.
-        if (!string.IsNullOrWhiteSpace(MainWindow.GetString(note, "direction", ""))) { note["direction"] = string.Empty; changed = true; }
+        if (!string.IsNullOrWhiteSpace(JsonNodeValueService.GetString(note, "direction", ""))) { note["direction"] = string.Empty; changed = true; }
         // The GRADE entry holds the structural marker, so it must never be serialized as a manual value.
-        if (!string.IsNullOrWhiteSpace(MainWindow.GetString(note, "grade", ""))) { note["grade"] = string.Empty; changed = true; }
+        if (!string.IsNullOrWhiteSpace(JsonNodeValueService.GetString(note, "grade", ""))) { note["grade"] = string.Empty; changed = true; }
         if (((note["showDirection"] as JsonValue)?.TryGetValue<bool>(out bool showDirection) != true || showDirection)) { note["showDirection"] = false; changed = true; }
         return changed;
     }
@@ -504,7 +504,7 @@ internal static class RecceStructuralNoteTimelineService
     }
 
     private static bool HasMapDragEstimate(NoteRow row) =>
-        string.Equals(MainWindow.GetString(row.Json["reccePcEditor"] as JsonObject, "structuralTimelineSource", ""),
+        string.Equals(JsonNodeValueService.GetString(row.Json["reccePcEditor"] as JsonObject, "structuralTimelineSource", ""),
             RecceStructuralNoteMapTimelineService.MapDragEstimateSource, StringComparison.OrdinalIgnoreCase);
 
     private static bool SetStageElapsed(NoteRow row, long value)

@@ -34,7 +34,7 @@ internal sealed class RecceSymbolResolver
         // otherwise the drawn symbols alone are shown.
         if (!hasDrawingSymbol)
         {
-            AddResolvedSymbol(noteJson, symbols, MainWindow.GetString(noteJson, "manualSuffix"));
+            AddResolvedSymbol(noteJson, symbols, JsonNodeValueService.GetString(noteJson, "manualSuffix"));
             if (noteJson["segments"] is JsonArray segments)
             {
                 foreach (var segment in segments.OfType<JsonObject>())
@@ -44,7 +44,7 @@ internal sealed class RecceSymbolResolver
                     AddResolvedSymbol(
                         noteJson,
                         symbols,
-                        MainWindow.GetString(segment, "value", MainWindow.GetString(segment, "text", MainWindow.GetString(segment, "suffix"))));
+                        JsonNodeValueService.GetString(segment, "value", JsonNodeValueService.GetString(segment, "text", JsonNodeValueService.GetString(segment, "suffix"))));
                 }
             }
         }

@@ -30,12 +30,12 @@ public sealed class RecceSymbolDefinition
     {
         // Aliases are tried in order id, symbolId, key, uuid; the first present wins, and a symbol
         // with no usable id is dropped by returning null.
-        string id = MainWindow.GetString(item, "id", MainWindow.GetString(item, "symbolId", MainWindow.GetString(item, "key", MainWindow.GetString(item, "uuid", ""))));
+        string id = JsonNodeValueService.GetString(item, "id", JsonNodeValueService.GetString(item, "symbolId", JsonNodeValueService.GetString(item, "key", JsonNodeValueService.GetString(item, "uuid", ""))));
         if (string.IsNullOrWhiteSpace(id)) return null;
         // The chain ends at id, so when no other alias is present the abbreviation equals the id.
-        string abbreviation = MainWindow.GetString(item, "abbreviation", MainWindow.GetString(item, "abbr", MainWindow.GetString(item, "label", MainWindow.GetString(item, "token", MainWindow.GetString(item, "name", MainWindow.GetString(item, "fallbackText", id))))));
-        string name = MainWindow.GetString(item, "name", MainWindow.GetString(item, "label", abbreviation));
-        string fallback = MainWindow.GetString(item, "fallbackText", MainWindow.GetString(item, "fallback", abbreviation));
+        string abbreviation = JsonNodeValueService.GetString(item, "abbreviation", JsonNodeValueService.GetString(item, "abbr", JsonNodeValueService.GetString(item, "label", JsonNodeValueService.GetString(item, "token", JsonNodeValueService.GetString(item, "name", JsonNodeValueService.GetString(item, "fallbackText", id))))));
+        string name = JsonNodeValueService.GetString(item, "name", JsonNodeValueService.GetString(item, "label", abbreviation));
+        string fallback = JsonNodeValueService.GetString(item, "fallbackText", JsonNodeValueService.GetString(item, "fallback", abbreviation));
         string pathData = RecceProfileContext.BuildDrawingPathData(item);
         return new RecceSymbolDefinition(id, abbreviation, name, fallback, pathData);
     }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RecceNotesPcViewerEditor;
+
+public partial class App : Application
+{
+}
