@@ -28,6 +28,7 @@ namespace RecceNotesPcViewerEditor
 
             var address = RecceConnectUiService.SelectReceiverAddress(this);
             await using var session = RecceConnectReceiverPlanService.CreateSession(address);
+            if (session is null) return;
             Window? waitingDialog = null;
             try
             {
@@ -51,17 +52,17 @@ namespace RecceNotesPcViewerEditor
                     return;
                 }
 
-                // Received projects are not recorded as recent files, and the stop file is
-                // prepared for receiving.
+                // A received project has no file to save over directly, and import warnings are
+                // shown.
                 LoadProjectNode(
                     imported.Payload,
                     imported.SourceLabel,
-                    recordRecent: false,
-                    recentDisplayLabel: null,
-                    startupState: imported.Contract.ImportStateMode,
-                    manifestMetadata: imported.Manifest,
-                    projectContractMetadata: imported.Contract,
-                    prepareStopFileForReceive: true);
+                    allowDirectSave: false,
+                    manualOpenCode: null,
+                    importStateMode: imported.Contract.ImportStateMode,
+                    packageManifest: imported.Manifest,
+                    packageContract: imported.Contract,
+                    showImportWarnings: true);
                 RecceDiagnosticsService.LogInfo("RecceConnect / receive", "pacote validado e carregado");
                 WpfMessageBox.Show(
                     RecceDialogTextService.RecceConnectImportSucceeded(),
