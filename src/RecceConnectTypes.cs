@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json.Nodes;
 
 namespace RecceNotesPcViewerEditor;
 
@@ -23,14 +22,6 @@ internal sealed record RecceSecureChallengeRequest(byte[] SessionId, byte[] Clie
 
 internal sealed record RecceSecureUploadRecord(string DeviceName, string FileName, byte[] PackageBytes, byte[] PackageSha256);
 
-public sealed record RecceEditorReceivedPack(
-    byte[] PackageBytes,
-    string DeviceName,
-    string FileName,
-    JsonObject ValidatedPayload,
-    ReccePackManifest ValidatedManifest,
-    ReccePackageContractDescriptor ValidatedContract);
-
 public sealed record RecceEditorNetworkCandidate(string Address, string InterfaceName, string InterfaceDescription, int Priority)
 {
     /// <summary>
@@ -40,10 +31,3 @@ public sealed record RecceEditorNetworkCandidate(string Address, string Interfac
         ? $"{Address} — {InterfaceName}"
         : $"{Address} — {InterfaceName} ({InterfaceDescription})";
 }
-
-public sealed record RecceConnectImportedProject(
-    JsonObject Payload,
-    string ReceivedName,
-    string SourceLabel,
-    ReccePackManifest Manifest,
-    ReccePackageContractDescriptor Contract);
