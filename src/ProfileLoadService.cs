@@ -526,3 +526,10 @@ internal static class ProfileLoadService
         return JsonNodeCloneService.CloneObject(source);
     }
 }
+
+/// <summary>
+/// The profiles found in a loaded project and the symbols its packet carries.
+/// </summary>
+internal sealed record ProfileLoadResult(
+    IReadOnlyList<RecceProfileChoice> Choices,
+    IReadOnlyDictionary<string, RecceSymbolDefinition> PacketSymbols);

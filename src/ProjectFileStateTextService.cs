@@ -9,12 +9,12 @@ internal static class ProjectFileStateTextService
 {
     internal static string BuildInitialText(RecceLicenseSnapshot licenseSnapshot)
     {
-        return UiStateTextService.BuildInitialFileStateText();
+        return UiStateTextService.BuildInitialFileStateText() + " · " + RecceLicenseGate.BuildShortStatus(licenseSnapshot);
     }
 
     /// <summary>
-    /// Only the current path, the note count and the last note's total distance are used; the other
-    /// arguments do not affect the text.
+    /// Only the current path, the note count, the last note's total distance and the licence status
+    /// are used; the other arguments do not affect the text.
     /// </summary>
     internal static string BuildLoadedText(
         JsonObject? classificationJson,
@@ -30,6 +30,6 @@ internal static class ProjectFileStateTextService
         return UiStateTextService.BuildFileStateText(
             string.IsNullOrWhiteSpace(session.CurrentPath) ? "—" : Path.GetFileName(session.CurrentPath),
             noteList.Count,
-            totalDistance);
+            totalDistance) + " · " + RecceLicenseGate.BuildShortStatus(licenseSnapshot);
     }
 }

@@ -52,6 +52,53 @@ internal static class RecceDiagnosticsService
     internal static string Mask(string? text) =>
         string.IsNullOrEmpty(text) ? "—" : LicenceKeyPattern.Replace(text, "•••");
 
+    internal static string BuildDiagnosticsText(RecceDiagnosticsSnapshot snapshot)
+    {
+        var lines = new[]
+        {
+            $"Origem: {snapshot.Source}{(snapshot.IsReccePackSource ? " (ReccePack)" : string.Empty)}",
+            $"Ficheiro: {snapshot.FileName}",
+            $"Perfil: {snapshot.ProfileName} · Símbolos: {snapshot.ProfileSymbolCount} · Botões rápidos: {snapshot.ProfileQuickButtonCount}",
+            $"Rally: {snapshot.RallyName}",
+            $"Classificativa: {snapshot.StageName}",
+            $"Notas: {snapshot.NoteCount} · {snapshot.NoteStateSummary}",
+            $"Nota seleccionada: {snapshot.SelectedNoteSummary}",
+            $"Alterações por guardar: {(snapshot.HasUnsavedChanges ? "sim" : "não")}",
+            $"Vídeo: {snapshot.VideoSummary}",
+            $"Vista: {snapshot.LayoutSummary}",
+            $"Runtime: {snapshot.RuntimeVersion} · {snapshot.FrameworkDescription}",
+            $"Sistema: {snapshot.OsDescription} · {snapshot.ProcessArchitecture}"
+        };
+        return Mask(string.Join(Environment.NewLine, lines));
+    }
+
+    /// <summary>
+    /// The support report: version and time, the diagnostics text, the recent log and, when
+    /// given, the error. It carries no open code and no licence key.
+    /// </summary>
+    internal static string BuildDiagnosticsReport(RecceDiagnosticsSnapshot snapshot, Exception? error)
+    {
+        var report = new StringBuilder()
+            .AppendLine("RecceEditor · relatório para suporte")
+            .AppendLine($"Versão: {AppVersionService.GetDisplayVersion()} ({AppVersionService.ProductVersion})")
+            .AppendLine($"Gerado: {DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)}")
+            .AppendLine()
+            .AppendLine(BuildDiagnosticsText(snapshot))
+            .AppendLine()
+            .AppendLine("Registo recente:");
+        foreach (var line in GetRecentLines())
+            report.AppendLine(line);
+
+        if (error is not null)
+        {
+            report.AppendLine()
+                .AppendLine("Erro:")
+                .AppendLine(Mask(error.GetType().Name + ": " + OpenCodePattern.Replace(error.Message, "•••")));
+        }
+
+        return report.ToString();
+    }
+
     internal static IReadOnlyList<string> GetRecentLines()
     {
         lock (Sync)
