@@ -51,17 +51,17 @@ namespace RecceNotesPcViewerEditor
                     return;
                 }
 
-                // Received projects are not recorded as recent files, and the stop file is
-                // prepared for receiving.
+                // A received project loads as a package with no file behind it, so saving it
+                // goes through Guardar Como.
                 LoadProjectNode(
                     imported.Payload,
                     imported.SourceLabel,
-                    recordRecent: false,
-                    recentDisplayLabel: null,
-                    startupState: imported.Contract.ImportStateMode,
-                    manifestMetadata: imported.Manifest,
-                    projectContractMetadata: imported.Contract,
-                    prepareStopFileForReceive: true);
+                    allowDirectSave: false,
+                    manualOpenCode: null,
+                    importStateMode: imported.Contract.ImportStateMode,
+                    packageManifest: imported.Manifest,
+                    packageContract: imported.Contract,
+                    showImportWarnings: true);
                 RecceDiagnosticsService.LogInfo("RecceConnect / receive", "pacote validado e carregado");
                 WpfMessageBox.Show(
                     RecceDialogTextService.RecceConnectImportSucceeded(),

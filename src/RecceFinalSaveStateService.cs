@@ -43,8 +43,8 @@ internal static class RecceFinalSaveStateService
     {
         RecceStructuralNotePolicy.ValidateSequence(
             notes.OfType<JsonObject>(),
-            includeDeletedNotes: false,
-            saveContext: "Guardar final");
+            rejectDeletedStructuralNotes: false,
+            contractLabel: "Guardar final");
 
         // Deleted notes are dropped and the rest sorted by "order", with a missing order counting
         // as 0. Each note is deep-cloned because a JsonNode can only have one parent, and the

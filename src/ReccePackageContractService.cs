@@ -172,7 +172,7 @@ internal static class ReccePackageContractService
         RecceProjectPayloadValidationService.ValidateProjectForEditor(eventData);
         // The classification index is built before the detail checks run, and its warnings are
         // passed on in the descriptor instead of failing the import.
-        var classificationIndex = RecceEventClassificationIndex.Create(eventData, preserveImportedIdentity: true);
+        var classificationIndex = RecceEventClassificationIndex.Create(eventData, rejectUnknownReferences: false);
         ValidateAndroidProjectDetails(payload, eventData);
         ValidateSymbolReferences(eventData);
 
@@ -243,7 +243,7 @@ internal static class ReccePackageContractService
 
         RecceProjectPayloadValidationService.ValidateProjectForEditor(eventData);
         ValidateEditorProjectDetails(eventData);
-        var classificationIndex = RecceEventClassificationIndex.Create(eventData, preserveImportedIdentity: true);
+        var classificationIndex = RecceEventClassificationIndex.Create(eventData, rejectUnknownReferences: false);
         ValidateSymbolReferences(eventData);
 
         // The flag checks below require the declared flags to equal what the data really holds.
@@ -396,9 +396,8 @@ internal static class ReccePackageContractService
                 }
             }
 
-            // Structural bounds are required here; the legacy allowance for missing bounds is
-            // switched off.
-            RecceStructuralNotePolicy.ValidateSequence(notes.OfType<JsonObject>(), allowLegacyMissingBounds: false, "Contrato Android baseline v2");
+            // START and END, when present, must open and close the notes.
+            RecceStructuralNotePolicy.ValidateSequence(notes.OfType<JsonObject>(), rejectDeletedStructuralNotes: false, "Contrato Android baseline v2");
         }
     }
 
@@ -487,7 +486,7 @@ internal static class ReccePackageContractService
             }
 
             // The sequence check receives all notes, deleted ones included.
-            RecceStructuralNotePolicy.ValidateSequence(notes.OfType<JsonObject>(), allowLegacyMissingBounds: false, "Contrato RecceEditor");
+            RecceStructuralNotePolicy.ValidateSequence(notes.OfType<JsonObject>(), rejectDeletedStructuralNotes: false, "Contrato RecceEditor");
         }
     }
 
