@@ -28,6 +28,7 @@ namespace RecceNotesPcViewerEditor
 
             var address = RecceConnectUiService.SelectReceiverAddress(this);
             await using var session = RecceConnectReceiverPlanService.CreateSession(address);
+            if (session is null) return;
             Window? waitingDialog = null;
             try
             {
@@ -51,8 +52,8 @@ namespace RecceNotesPcViewerEditor
                     return;
                 }
 
-                // A received project loads as a package with no file behind it, so saving it
-                // goes through Guardar Como.
+                // A received project has no file to save over directly, and import warnings are
+                // shown.
                 LoadProjectNode(
                     imported.Payload,
                     imported.SourceLabel,
