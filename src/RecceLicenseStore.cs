@@ -142,7 +142,7 @@ internal static class RecceLicenseStore
                && CryptographicOperations.FixedTimeEquals(leftBytes, rightBytes);
     }
 
-    private static string StoreDirectory =>
+    internal static string StoreDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaltadexGarage", "RecceEditor");
 
     private static string StorePath => Path.Combine(StoreDirectory, "license.json");
