@@ -1,0 +1,3 @@
+namespace RecceNotesPcViewerEditor;
+
+internal sealed record DistanceChangeResult(decimal TargetPartialDistance, decimal Delta, decimal? NextPartialDistance);
