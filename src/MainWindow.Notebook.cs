@@ -211,7 +211,7 @@ public partial class MainWindow
         }
         var source = CreateNotebookSourceSnapshot();
         var settings = _notebookSettings.Load(source.ProfileKey, source.CompositionScopeKey, source.PresentationLayout, source.ProfileDistanceIncrementMeters);
-        var compiled = settings.CompiledNoteIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var compiled = RecceNotebookCompositionService.ResolveCompiledNoteIds(source, settings).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var previousId = NotebookNoteId(ordered[index - 1]);
         var nextId = index + 1 < ordered.Count ? NotebookNoteId(ordered[index + 1]) : string.Empty;
         // Both neighbours are checked, so compiling this note never makes two adjacent compiled
@@ -243,7 +243,7 @@ public partial class MainWindow
         if ((sender as FrameworkElement)?.DataContext is not NoteRow note) return;
         var source = CreateNotebookSourceSnapshot();
         var settings = _notebookSettings.Load(source.ProfileKey, source.CompositionScopeKey, source.PresentationLayout, source.ProfileDistanceIncrementMeters);
-        var compiled = settings.CompiledNoteIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var compiled = RecceNotebookCompositionService.ResolveCompiledNoteIds(source, settings).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Remove returns false when the note was never compiled; the save and refresh are skipped
         // then.
         if (!compiled.Remove(NotebookNoteId(note))) return;
