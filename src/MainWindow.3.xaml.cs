@@ -95,6 +95,7 @@ namespace RecceNotesPcViewerEditor
                 throw new InvalidDataException("O JSON não tem a lista 'classifications'. Confirme que exportou dados completos RecceNotes, não apenas a Estrutura do Rally.");
             }
 
+            if (_eventClassificationIndex == null) EnsureStableRallyKeys(list);
             var loaded = new List<ClassificationItem>();
             for (int i = 0; i < list.Count; i++)
             {
@@ -319,7 +320,7 @@ namespace RecceNotesPcViewerEditor
             // edits made on another stage never leak into this one.
             if (HasPendingInfoEdits && ReferenceEquals(_pendingInfoOwner, _currentClassification))
             {
-                ApplyPendingInfoEdits(showErrors: false);
+                ApplyPendingInfoEdits(refreshSelectors: false);
             }
 
             // _loadingUi suppresses the TextChanged handlers while boxes are filled, so loading

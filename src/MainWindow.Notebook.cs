@@ -493,7 +493,7 @@ public partial class MainWindow
         }
 
         var current = row.RawPartialDistance.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
-        var text = PromptCardText("Distância", "Distância da nota", current, isNumericEdit: true);
+        var text = PromptCardText("Distância", "Distância da nota", current, numericOnly: true);
         if (text is null)
         {
             return;

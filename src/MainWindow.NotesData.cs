@@ -136,7 +136,7 @@ public partial class MainWindow
                 row,
                 _session.MarkNotesDirty,
                 RefreshNoteViewsAfterEdit,
-                () => SyncCardSelection(row, preserveScroll: true),
+                () => SyncCardSelection(row, scrollIntoView: false),
                 () =>
                 {
                     SendNotesToMap(restorePreviousView: false);
@@ -172,7 +172,7 @@ public partial class MainWindow
             row,
             _session.MarkNotesDirty,
             RefreshNoteViewsAfterEdit,
-            () => SyncCardSelection(row, preserveScroll: true),
+            () => SyncCardSelection(row, scrollIntoView: false),
             () =>
             {
                 SendNotesToMap(restorePreviousView: false);
@@ -328,7 +328,7 @@ public partial class MainWindow
 
             RecceDiagnosticsService.LogNoteOperation("create", insertedRow, "insertIndex=" + insertIndex.ToString(CultureInfo.InvariantCulture));
             NotesCardList.Items.Refresh();
-            SelectNoteFromCards(insertedRow, focusFirstField: true);
+            SelectNoteFromCards(insertedRow, seekVideo: true, zoomMap: true);
         }
     }
 
@@ -379,10 +379,10 @@ public partial class MainWindow
             newId,
             RecceNoteIdentityService.CloneClassificationId(_currentClassification.Json),
             order: 0,
-            stageElapsedText: "00:00",
+            time: "00:00",
             stageElapsedMs: RecceStructuralNoteTimelineService.ResolveStartStageElapsedMs(),
             gps: CreateGpsForInsertedNote(null, firstActiveNote),
-            manualListLabel: StartLabel);
+            startLabel: StartLabel);
 
         // START always goes at index 0. The renumbering after it moves every other note up by one.
         noteArray.Insert(0, newNote);
@@ -396,7 +396,7 @@ public partial class MainWindow
         {
             RecceDiagnosticsService.LogNoteOperation("create-start", insertedRow, "START adicionado no início da classificativa");
             NotesCardList.Items.Refresh();
-            SelectNoteFromCards(insertedRow, focusFirstField: true);
+            SelectNoteFromCards(insertedRow, seekVideo: true, zoomMap: true);
         }
     }
 
@@ -458,11 +458,11 @@ public partial class MainWindow
             newId,
             RecceNoteIdentityService.CloneClassificationId(_currentClassification.Json),
             order: noteArray.Count,
-            stageElapsedText: FormatMs(resolvedEndStageElapsedMs),
+            time: FormatMs(resolvedEndStageElapsedMs),
             stageElapsedMs: resolvedEndStageElapsedMs,
             totalDistance: totalDistance,
             gps: CreateGpsForInsertedNote(lastActiveNote, null),
-            manualListLabel: EndLabel);
+            endLabel: EndLabel);
 
         // END is appended after everything, including deleted notes, so it stays last in the
         // array.
@@ -477,7 +477,7 @@ public partial class MainWindow
         {
             RecceDiagnosticsService.LogNoteOperation("create-end", insertedRow, "END adicionado no final da classificativa");
             NotesCardList.Items.Refresh();
-            SelectNoteFromCards(insertedRow, focusFirstField: true);
+            SelectNoteFromCards(insertedRow, seekVideo: true, zoomMap: true);
         }
     }
 
@@ -537,7 +537,7 @@ public partial class MainWindow
             row,
             _session.MarkNotesDirty,
             RefreshNoteViewsAfterEdit,
-            () => SyncCardSelection(row, preserveScroll: true),
+            () => SyncCardSelection(row, scrollIntoView: false),
             () =>
             {
                 SendNotesToMap(restorePreviousView: false);

@@ -559,7 +559,7 @@ public partial class MainWindow
         // deleteStatus and paints/unpaints a cross, but does not change the row count.
         // The list is refreshed in place rather than cleared.
         NotesCardList.Items.Refresh();
-        SyncCardSelection(row, ensureVisible: true);
+        SyncCardSelection(row, scrollIntoView: true);
         SendNotesToMap();
         SelectNoteOnMap(row.RowKey);
         UpdateVideoNoteOverlay(row, raised: true);

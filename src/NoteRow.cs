@@ -269,12 +269,17 @@ internal sealed partial class NoteRow
     {
         Json["partialDistance"] = JsonNodeValueService.CreateNumberNode(_partialDistance);
         Json["totalDistance"] = JsonNodeValueService.CreateNumberNode(TotalDistance);
-        var (direction, grade) = DirectionGradeSerializationService.SplitForSave(
-            _directionGrade,
-            JsonNodeValueService.GetString(Json, "direction", ""),
-            JsonNodeValueService.GetString(Json, "grade", ""));
-        Json["direction"] = direction;
-        Json["grade"] = grade;
+        // START/END hold no direction or grade of their own (see RecceStructuralNoteStorageService).
+        if (!IsStructuralNote)
+        {
+            var (direction, grade) = DirectionGradeSerializationService.SplitForSave(
+                _directionGrade,
+                JsonNodeValueService.GetString(Json, "direction", ""),
+                JsonNodeValueService.GetString(Json, "grade", ""));
+            Json["direction"] = direction;
+            Json["grade"] = grade;
+        }
+
         if (HasGps)
         {
             var gps = JsonNodeValueService.GetOrCreateObject(Json, "gps");
