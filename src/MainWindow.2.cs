@@ -169,8 +169,8 @@ namespace RecceNotesPcViewerEditor
             var path = RecceFileDialogService.PickRecceOpenPath(this);
 
             if (string.IsNullOrWhiteSpace(path)) return;
-            // Event-structure files are handled first; everything else is treated as a Recce
-            // package.
+            // Event-structure files are handled first; a .json file is a legacy project and
+            // everything else is treated as a Recce package.
             if (OpenEventStructureFile(path)) return;
 
             if (IsCurrentProjectPath(path))
@@ -178,6 +178,8 @@ namespace RecceNotesPcViewerEditor
                 System.Windows.MessageBox.Show(RecceDialogTextService.ProjectAlreadyOpen(), "Ficheiro Recce", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
+
+            if (Path.GetExtension(path).Equals(".json", StringComparison.OrdinalIgnoreCase)) { OpenLegacyJsonProject(path); return; }
 
             ReccePackManifest manifest;
             try { manifest = RecceProjectPackageOpenService.ReadManifest(path); }

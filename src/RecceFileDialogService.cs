@@ -16,7 +16,7 @@ public static class RecceFileDialogService
         var dialog = new OpenFileDialog
         {
             Title = "Abrir ficheiro Recce",
-            Filter = "Ficheiro Recce (*.recce)|*.recce|Ficheiro Recce legacy (*.reccepack)|*.reccepack|Todos os ficheiros (*.*)|*.*",
+            Filter = "Ficheiro Recce (*.recce)|*.recce|Ficheiro Recce legacy (*.reccepack)|*.reccepack|Projecto JSON legacy (*.json)|*.json|Todos os ficheiros (*.*)|*.*",
             DefaultExt = ".recce"
         };
 
