@@ -1,0 +1,24 @@
+namespace RecceNotesPcViewerEditor;
+
+/// <summary>
+/// Remembers what the video note overlay shows, so the 40 ms playback tick redraws it only when
+/// the note or its text changes, or when a refresh is forced.
+/// </summary>
+internal sealed class RecceVideoOverlayStateService
+{
+    private string? _shownKey;
+
+    internal bool ShouldRedraw(int? rowKey, string text, bool forceRefresh)
+    {
+        var key = rowKey?.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + text;
+        if (!forceRefresh && string.Equals(key, _shownKey, StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        _shownKey = key;
+        return true;
+    }
+
+    internal void Reset() => _shownKey = null;
+}
