@@ -28,6 +28,11 @@ internal static class RecceDiagnosticsService
     internal static void LogException(string area, Exception exception) =>
         Write("ERROR", area, exception is null ? "—" : exception.GetType().Name + ": " + OpenCodePattern.Replace(exception.Message, "•••"));
 
+    internal static void LogNoteOperation(string operation, NoteRow row, string? detail = null) =>
+        Write("NOTE", "Notes / " + operation,
+            $"nota={row.DisplayIndex.ToString(CultureInfo.InvariantCulture)} id={row.NoteId} estado={row.EditStateLabel}{(row.IsDeleted ? " suprimida" : string.Empty)}" +
+            (string.IsNullOrWhiteSpace(detail) ? string.Empty : " · " + detail));
+
     private static void Write(string level, string area, string? message)
     {
         try
