@@ -427,7 +427,7 @@ internal static class RecceLicenseGate
         return $"{normalized[..4]}…{normalized[^4..]}";
     }
 
-    private static string ShortDeviceId(string deviceId)
+    internal static string ShortDeviceId(string deviceId)
     {
         if (string.IsNullOrWhiteSpace(deviceId))
         {
