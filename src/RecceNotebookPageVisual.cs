@@ -1,12 +1,13 @@
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 
 namespace RecceNotesPcViewerEditor;
 
 /// <summary>
-/// One notebook page: the side band (rally, stage, profile, page n/N), then RowsPerPage rows of up
-/// to three note slots with columns 0 to 4. Each element is placed by its template item and shown by
+/// One notebook page: the side band (rally, stage, profile, page n/N), then RowsPerPage rows whose
+/// notes (up to three) share the row's width, each slot with columns 0 to 4. Each element is placed by its template item and shown by
 /// the settings' Show flags. The row that needs the smallest text sets one font scale for every sheet.
 /// </summary>
 public sealed class RecceNotebookPageVisual : FrameworkElement
@@ -16,6 +17,7 @@ public sealed class RecceNotebookPageVisual : FrameworkElement
     private const double SlotGap = 12;
     private static readonly Typeface Regular = new("Segoe UI");
     private static readonly Typeface BoldFace = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
+    private static readonly ConditionalWeakTable<RecceNotebookDocument, StrongBox<double>> GlobalScales = new();
     private readonly RecceNotebookDocument _document;
     private readonly int _pageIndex;
 
@@ -68,7 +70,8 @@ public sealed class RecceNotebookPageVisual : FrameworkElement
             drawingContext.DrawLine(linePen, new Point(area.Left, area.Top + line * rowHeight), new Point(area.Right, area.Top + line * rowHeight));
 
         var all = RowsWithDistances().ToList();
-        var scale = all.Select(entry => RowRatio(entry.Row, entry.Distances)).DefaultIfEmpty(1d).Min();
+        // Measured once per document, so exporting every page does not measure every row again.
+        var scale = GlobalScales.GetValue(_document, _ => new StrongBox<double>(all.Select(entry => RowRatio(entry.Row, entry.Distances)).DefaultIfEmpty(1d).Min())).Value;
         var first = _document.Sheets.Take(_pageIndex).Sum(sheet => sheet.Count);
         var sheet = _document.Sheets[_pageIndex];
         for (var index = 0; index < sheet.Count; index++)
@@ -80,7 +83,6 @@ public sealed class RecceNotebookPageVisual : FrameworkElement
     }
 
     private int RowsPerPage => Math.Clamp(_document.Settings.RowsPerPage, 4, 8);
-    private int NotesPerLine => Math.Clamp(_document.Settings.MaximumNotesPerLine, 1, 3);
 
     private Rect RowArea()
     {
@@ -129,9 +131,10 @@ public sealed class RecceNotebookPageVisual : FrameworkElement
     private IEnumerable<Placement> PlaceRow(RecceNotebookVisualRow row, RecceNotebookDistanceCell?[] distances, Rect rowRect)
     {
         var settings = _document.Settings;
-        var gap = SlotGap * _document.Source.PresentationLayout.ColumnGapScale;
-        var slotWidth = RecceNotebookTemplateGeometryService.SlotWidth(rowRect.Width, NotesPerLine, gap);
+        // The notes of a line share its width, so compiling a note narrows both slots of its line.
         var slots = row.Slots().ToList();
+        var gap = SlotGap * settings.PresentationLayout.ColumnGapScale;
+        var slotWidth = RecceNotebookTemplateGeometryService.SlotWidth(rowRect.Width, slots.Count, gap);
         for (var index = 0; index < slots.Count; index++)
         {
             var note = slots[index].Note;
@@ -158,7 +161,7 @@ public sealed class RecceNotebookPageVisual : FrameworkElement
                 var item = settings.TemplateFor(element);
                 var box = ElementBox(item, slot);
                 var fontSize = RecceNotebookTextSizingService.ResolveElementFontSize(
-                    RecceNotebookTemplateGeometryService.ScaleHeight(box.Height, item.ScalePercent), box.Height, item.Scale, NotesPerLine > 1, element == RecceNotebookElement.Distance);
+                    RecceNotebookTemplateGeometryService.ScaleHeight(box.Height, item.ScalePercent), box.Height, item.Scale, slots.Count > 1, element == RecceNotebookElement.Distance);
                 yield return new Placement(item, box, fontSize, text, symbols);
             }
         }
@@ -185,8 +188,12 @@ public sealed class RecceNotebookPageVisual : FrameworkElement
         return new Rect(left, laneTop, width, laneHeight);
     }
 
+    /// <summary>
+    /// A suffix carries the symbols of its annotation slot; START and FINISH draw theirs as the
+    /// start or finish symbol instead.
+    /// </summary>
     private static IReadOnlyList<RecceNotebookSymbolReference> SymbolsOf(RecceNotebookNote note, int annotationIndex) =>
-        note.Symbols.Where(symbol => symbol.AnnotationIndex == annotationIndex).ToList();
+        note.IsStart || note.IsFinish ? [] : note.Symbols.Where(symbol => symbol.AnnotationIndex == annotationIndex).ToList();
 
     /// <summary>
     /// Symbols come first, each a square of 1.1 font sizes (its fallback text when it has no drawing),
