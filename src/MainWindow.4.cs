@@ -209,16 +209,16 @@ namespace RecceNotesPcViewerEditor
         {
             internal MapPinDragUndoSnapshot(
                 NoteRow row,
-                JsonNode gpsSnapshot,
+                JsonNode? gpsSnapshot,
                 decimal rowPartialDistance,
-                NoteRow nextRow,
+                NoteRow? nextRow,
                 decimal? nextPartialDistance,
                 long stageElapsedMs,
                 string timelineSource,
                 string timelineUpdatedAt,
                 IReadOnlyDictionary<NoteRow, long> timelineSnapshot,
                 long? videoStartOffsetMs,
-                string stageStartTimestampIso)
+                string? stageStartTimestampIso)
             {
                 Row = row;
                 GpsSnapshot = gpsSnapshot;
@@ -234,16 +234,16 @@ namespace RecceNotesPcViewerEditor
             }
 
             internal NoteRow Row { get; }
-            internal JsonNode GpsSnapshot { get; }
+            internal JsonNode? GpsSnapshot { get; }
             internal decimal RowPartialDistance { get; }
-            internal NoteRow NextRow { get; }
+            internal NoteRow? NextRow { get; }
             internal decimal? NextPartialDistance { get; }
             internal long StageElapsedMs { get; }
             internal string TimelineSource { get; }
             internal string TimelineUpdatedAt { get; }
             internal IReadOnlyDictionary<NoteRow, long> TimelineSnapshot { get; }
             internal long? VideoStartOffsetMs { get; }
-            internal string StageStartTimestampIso { get; }
+            internal string? StageStartTimestampIso { get; }
         }
 
         /// <summary>

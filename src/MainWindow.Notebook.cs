@@ -558,7 +558,7 @@ public partial class MainWindow
     private void CommitEditedNoteRow(NoteRow row, bool affectsDistance, bool affectsMapDisplay) =>
         _noteEditCommitService.Commit(row, new RecceNoteEditCommitOptions(affectsDistance, affectsMapDisplay),
             _session.MarkNotesDirty, () => RecalculateTotals(true), UpdateFileState, RefreshNoteViewsAfterEdit, () => SyncCardSelection(row),
-            () => { SendNotesToMap(refitBounds: false); SelectNoteOnMap(row.RowKey, zoom: false); },
+            () => { SendNotesToMap(fitView: false); SelectNoteOnMap(row.RowKey, centerMap: false); },
             () => UpdateVideoNoteOverlay(row), () => UpdateVideoSyncState(row));
 
     private void RefreshNoteViewsAfterEdit()

@@ -139,7 +139,7 @@ public partial class MainWindow
                 () => SyncCardSelection(row, preserveScroll: true),
                 () =>
                 {
-                    SendNotesToMap(restorePreviousView: false);
+                    SendNotesToMap(fitView: false);
                     SelectNoteOnMap(row.RowKey);
                 },
                 () => UpdateVideoNoteOverlay(row, forceRefresh: true),
@@ -175,7 +175,7 @@ public partial class MainWindow
             () => SyncCardSelection(row, preserveScroll: true),
             () =>
             {
-                SendNotesToMap(restorePreviousView: false);
+                SendNotesToMap(fitView: false);
                 SelectNoteOnMap(row.RowKey);
             },
             () => UpdateVideoNoteOverlay(row, forceRefresh: true),
@@ -203,7 +203,7 @@ public partial class MainWindow
             _lastMapPinDragUndo = null;
             RebuildMapDragDistanceState();
             RefreshNoteViewsAfterEdit();
-            SendNotesToMap(restorePreviousView: false);
+            SendNotesToMap(fitView: false);
             SelectNoteOnMap(row.RowKey);
             UpdateFileState();
             return;
@@ -540,7 +540,7 @@ public partial class MainWindow
             () => SyncCardSelection(row, preserveScroll: true),
             () =>
             {
-                SendNotesToMap(restorePreviousView: false);
+                SendNotesToMap(fitView: false);
                 SelectNoteOnMap(row.RowKey);
             },
             () => UpdateVideoNoteOverlay(row, forceRefresh: true),

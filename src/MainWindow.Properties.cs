@@ -546,7 +546,7 @@ public partial class MainWindow
             n.WriteToJson();
 
         RecalculateTotals(syncToMap: true);
-        SendNotesToMap(displayTableEdits: false);
+        SendNotesToMap(fitView: false);
         RecceDiagnosticsService.LogNoteOperation(
             "manual-distance-compensation-restore",
             next,

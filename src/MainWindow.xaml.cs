@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         // back to its stored position.
         if (!_editNotesEnabled || !row.CanMoveOnMap)
         {
-            SendNotesToMap(preserveView: false);
+            SendNotesToMap(fitView: false);
             SelectNoteOnMap(row.RowKey, false);
             return;
         }
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         _session.MarkNotesDirty();
         NotesCardList.Items.Refresh();
         ApplyExternalNoteSelection(row, true);
-        SendNotesToMap(preserveView: false);
+        SendNotesToMap(fitView: false);
         SelectNoteOnMap(row.RowKey, false);
         SeekVideoForNote(row, false, "map-drag");
         UpdateLiveVideoPositionOnMap();
