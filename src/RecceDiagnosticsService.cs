@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -56,6 +57,46 @@ internal static class RecceDiagnosticsService
 
     internal static string Mask(string? text) =>
         string.IsNullOrEmpty(text) ? "—" : LicenceKeyPattern.Replace(text, "•••");
+
+    /// <summary>
+    /// Collects the values for the support texts: the source kind and the file name only, never
+    /// the full path, the open code or the licence key.
+    /// </summary>
+    internal static RecceDiagnosticsSnapshot CreateSnapshot(
+        EditorSessionState session,
+        RecceProfileChoice? profileChoice,
+        RecceProfileContext profile,
+        RallyChoice? rally,
+        ClassificationItem? classification,
+        int noteCount,
+        bool hasUnsavedChanges,
+        string noteStateSummary,
+        string selectedNoteSummary,
+        string videoSummary,
+        string layoutSummary)
+    {
+        return new RecceDiagnosticsSnapshot
+        {
+            Source = session.SourceKind.ToString(),
+            FileName = string.IsNullOrWhiteSpace(session.CurrentPath) ? "—" : Path.GetFileName(session.CurrentPath),
+            ProfileName = profileChoice?.BaseName ?? profile.ProfileName,
+            RallyName = rally?.DisplayName ?? classification?.RallyName ?? "—",
+            StageName = classification?.DisplayName ?? "—",
+            NoteCount = noteCount,
+            ProfileSymbolCount = profile.SymbolCount,
+            ProfileQuickButtonCount = profile.QuickButtonCount,
+            HasUnsavedChanges = hasUnsavedChanges,
+            IsReccePackSource = session.CurrentSourceIsReccePack,
+            RuntimeVersion = Environment.Version.ToString(),
+            FrameworkDescription = RuntimeInformation.FrameworkDescription,
+            OsDescription = RuntimeInformation.OSDescription,
+            ProcessArchitecture = RuntimeInformation.ProcessArchitecture.ToString(),
+            NoteStateSummary = noteStateSummary,
+            SelectedNoteSummary = selectedNoteSummary,
+            VideoSummary = videoSummary,
+            LayoutSummary = layoutSummary
+        };
+    }
 
     internal static string BuildDiagnosticsText(RecceDiagnosticsSnapshot snapshot)
     {

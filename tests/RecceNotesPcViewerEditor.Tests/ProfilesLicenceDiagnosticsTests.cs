@@ -45,6 +45,36 @@ public class ProfilesLicenceDiagnosticsTests
     }
 
     [Fact]
+    public void ResolverPrefersDrawnSymbolsAndSkipsAmbiguousProfileAliases()
+    {
+        var profile = new Dictionary<string, RecceSymbolDefinition>
+        {
+            ["cr"] = new("cr", "CR", "Crista", "CR", ""),
+            ["a1"] = new("a1", "X", "Ponte", "X", ""),
+            ["a2"] = new("a2", "X", "Vala", "X", "")
+        };
+        var packet = new Dictionary<string, RecceSymbolDefinition>
+        {
+            ["cr"] = new("cr", "CR", "Crista", "CR", "M 0 0 L 10 10")
+        };
+        var resolver = new RecceSymbolResolver(profile, packet);
+        var note = JsonNode.Parse("{\"symbolIds\":[\"cr\",\"zz\"],\"manualSuffix\":\"CR\",\"symbolSnapshots\":[{\"id\":\"sn\",\"label\":\"Snap\"}]}")!.AsObject();
+
+        var display = resolver.ResolveForDisplay(note);
+        Assert.Equal(new[] { "cr", "zz", "sn" }, display.Select(s => s.Id));
+        Assert.True(display[0].HasDrawing);
+        Assert.Equal("Snap", display[2].DisplayLabel);
+
+        Assert.Empty(resolver.ResolveForAnnotation(note, 2, "X"));
+        Assert.Equal("Ponte", Assert.Single(resolver.ResolveForAnnotation(note, 2, "Ponte")).Name);
+        Assert.Equal(new[] { "cr", "zz", "sn" }, resolver.ResolveForAnnotation(note, 1, "").Select(s => s.Id));
+
+        note.Remove("symbolIds");
+        note.Remove("symbolSnapshots");
+        Assert.Equal("cr", Assert.Single(new RecceSymbolResolver(profile, packet).ResolveForDisplay(note)).Id);
+    }
+
+    [Fact]
     public void OfflineFallbackDeniesKeepsGraceOrInvalidates()
     {
         var client = new RecceLicenseClient();
