@@ -38,7 +38,7 @@ public partial class MainWindow : INoteRowOwner
     /// <summary>
     /// Running totals of the active notes in order (a suppressed note keeps the total before it).
     /// updateViews refreshes the cards and the file state, syncToMap resends the notes to the map,
-    /// writeToClassification writes the stage summary (noteCount, hasEnd), and showErrors reports
+    /// writeToClassification writes the stages' summaries (noteCount, hasEnd), and showErrors reports
     /// a failure to the user instead of throwing.
     /// </summary>
     private void RecalculateTotals(bool updateViews = false, bool syncToMap = false, bool writeToClassification = false, bool showErrors = false)
@@ -55,11 +55,17 @@ public partial class MainWindow : INoteRowOwner
                 row.Json["totalDistance"] = CreateNumberNode(total);
             }
 
-            if (writeToClassification && _currentClassification != null)
+            // Every stage is summarised from its JSON notes, so a stage edited before the current
+            // one was chosen is not saved with a stale count.
+            if (writeToClassification && _root?["classifications"] is JsonArray stages)
             {
-                var active = _notes.Where(n => !n.IsDeleted).ToList();
-                _currentClassification.Json["noteCount"] = active.Count;
-                _currentClassification.Json["hasEnd"] = active.Any(n => n.IsEnd);
+                foreach (var stage in stages.OfType<JsonObject>())
+                {
+                    var active = (stage["notes"] as JsonArray)?.OfType<JsonObject>()
+                        .Where(note => !RecceAndroidDeleteStateAdapter.ReadPcDeletedState(note)).ToList() ?? new();
+                    stage["noteCount"] = active.Count;
+                    stage["hasEnd"] = active.Any(RecceStructuralNotePolicy.IsEnd);
+                }
             }
         }
         catch (Exception ex) when (showErrors)
