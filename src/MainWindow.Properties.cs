@@ -562,7 +562,7 @@ public partial class MainWindow
         SyncCardSelection(row, ensureVisible: true);
         SendNotesToMap();
         SelectNoteOnMap(row.RowKey);
-        UpdateVideoNoteOverlay(row, raised: true);
+        UpdateVideoNoteOverlay(row, forceRefresh: true);
     }
 
     private void UpdateDeleteNoteButtonState()

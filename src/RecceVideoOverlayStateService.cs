@@ -6,11 +6,17 @@ namespace RecceNotesPcViewerEditor;
 /// </summary>
 internal sealed class RecceVideoOverlayStateService
 {
-    private string? _shownKey;
+    private string _shownKey = Key(null, string.Empty);
 
+    private static string Key(int? rowKey, string text) =>
+        rowKey?.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + text;
+
+    /// <summary>
+    /// A hidden overlay is the key of no note, so hiding again is skipped until a note shows.
+    /// </summary>
     internal bool ShouldRedraw(int? rowKey, string text, bool forceRefresh)
     {
-        var key = rowKey?.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + text;
+        var key = Key(rowKey, text);
         if (!forceRefresh && string.Equals(key, _shownKey, StringComparison.Ordinal))
         {
             return false;
@@ -20,5 +26,5 @@ internal sealed class RecceVideoOverlayStateService
         return true;
     }
 
-    internal void Reset() => _shownKey = null;
+    internal void Reset() => _shownKey = Key(null, string.Empty);
 }
