@@ -363,6 +363,7 @@ namespace RecceNotesPcViewerEditor
                 CaptureAppliedInfoFields();
 
                 _selectedNoteController.Reset();
+                _activeNoteController.Reset();
                 _notes.Clear();
 
                 bool deletedNotesIntegrated = EnsureDeletedNotesAreVisibleInStage(c);
