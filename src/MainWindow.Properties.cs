@@ -546,7 +546,7 @@ public partial class MainWindow
             n.WriteToJson();
 
         RecalculateTotals(syncToMap: true);
-        SendNotesToMap(displayTableEdits: false);
+        SendNotesToMap(fitView: false);
         RecceDiagnosticsService.LogNoteOperation(
             "manual-distance-compensation-restore",
             next,
@@ -559,7 +559,7 @@ public partial class MainWindow
         // deleteStatus and paints/unpaints a cross, but does not change the row count.
         // The list is refreshed in place rather than cleared.
         NotesCardList.Items.Refresh();
-        SyncCardSelection(row, ensureVisible: true);
+        SyncCardSelection(row, scrollIntoView: true);
         SendNotesToMap();
         SelectNoteOnMap(row.RowKey);
         UpdateVideoNoteOverlay(row, forceRefresh: true);
