@@ -146,6 +146,21 @@ public class VideoTests : IDisposable
     }
 
     [Fact]
+    public void OverlayRedrawsOnlyOnAChangeOrWhenForcedAndHidesOnce()
+    {
+        var overlay = new RecceVideoOverlayStateService();
+
+        Assert.False(overlay.ShouldRedraw(null, "", false));
+        Assert.True(overlay.ShouldRedraw(3, "120 L4", false));
+        Assert.False(overlay.ShouldRedraw(3, "120 L4", false));
+        Assert.True(overlay.ShouldRedraw(3, "120 L4", true));
+        Assert.True(overlay.ShouldRedraw(3, "120 L5", false));
+        overlay.Reset();
+        Assert.False(overlay.ShouldRedraw(null, "", false));
+        Assert.True(overlay.ShouldRedraw(3, "120 L5", false));
+    }
+
+    [Fact]
     public void EngineIsLibVlcThenWpfFallbackThenAReadyWebView()
     {
         Assert.Equal(RecceVideoEngineKind.LibVlc, RecceVideoEngineStateService.Determine(true, true, true));
