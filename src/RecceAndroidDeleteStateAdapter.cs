@@ -15,8 +15,9 @@ internal static class RecceAndroidDeleteStateAdapter
     };
 
     private static readonly string[] LegacyDeletedFlags = { "noteDeleted", "deleted", "isDeleted", "rasurada" };
-    private static readonly string[] DeletedKindMarkers = { "DELETED", "RASURADA", "SUPPRESSED" };
-    private static readonly string[] KindStateMarkers = { "DELETED", "RASURADA", "SUPPRESSED", "EDITED", "MODIFIED" };
+    private static readonly HashSet<string> DeletedKindMarkers = new(StringComparer.OrdinalIgnoreCase) { "DELETED", "RASURADA", "SUPPRESSED" };
+    private static readonly HashSet<string> KindStateMarkers = new(StringComparer.OrdinalIgnoreCase) { "DELETED", "RASURADA", "SUPPRESSED", "EDITED", "MODIFIED" };
+    private static readonly char[] KindSeparators = { '_', '-', ':', ' ' };
 
     internal static string ReadNoteKind(JsonObject note)
     {
@@ -33,27 +34,24 @@ internal static class RecceAndroidDeleteStateAdapter
     }
 
     /// <summary>
-    /// Drops the deleted/edited marker from a kind, so "DELETED_START", "START_DELETED" and
-    /// "START" all give "START"; a bare marker gives "MANUAL".
+    /// Drops the deleted/edited marker from a kind, so "DELETED_START" and "START_DELETED" give
+    /// "START" and a bare marker gives "MANUAL"; a kind without a marker is returned as it is.
     /// </summary>
     internal static string GetActiveNoteKind(string kind)
     {
-        var parts = (kind ?? string.Empty).Trim().ToUpperInvariant()
-            .Split(new[] { '_', '-', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-            .Where(part => !KindStateMarkers.Contains(part))
-            .ToList();
-        if (parts.Count == 0)
+        var trimmed = (kind ?? string.Empty).Trim();
+        var parts = trimmed.Split(KindSeparators, StringSplitOptions.RemoveEmptyEntries);
+        if (!parts.Any(KindStateMarkers.Contains))
         {
-            return string.IsNullOrWhiteSpace(kind) ? string.Empty : "MANUAL";
+            return trimmed;
         }
 
-        return string.Join("_", parts);
+        var active = parts.Where(part => !KindStateMarkers.Contains(part)).ToList();
+        return active.Count == 0 ? "MANUAL" : string.Join("_", active).ToUpperInvariant();
     }
 
     internal static bool IsAndroidDeletedNoteKind(string kind) =>
-        (kind ?? string.Empty).ToUpperInvariant()
-            .Split(new[] { '_', '-', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-            .Any(part => DeletedKindMarkers.Contains(part));
+        (kind ?? string.Empty).Split(KindSeparators, StringSplitOptions.RemoveEmptyEntries).Any(DeletedKindMarkers.Contains);
 
     internal static bool ReadPcDeletedState(JsonObject note)
     {
