@@ -42,7 +42,8 @@ internal static class RecceVideoPlaybackControlService
         switch (engine)
         {
             case RecceVideoEngineKind.LibVlc:
-                vlcPlayer?.SetPause(false);
+                // Play resumes a paused player and restarts one that reached the end.
+                vlcPlayer?.Play();
                 break;
             case RecceVideoEngineKind.WpfFallback:
                 wpfPlayer?.Play();
