@@ -57,6 +57,26 @@ public class TabletConnectTests
         Assert.False(session.WaitForPackageAsync().IsCompleted);
     }
 
+    [Fact]
+    public void ReceiverAddressIsOneOfTheCandidatesOrNoSessionStarts()
+    {
+        var wifi = new RecceEditorNetworkCandidate("192.168.1.20", "Wi-Fi", "", 340);
+        var ethernet = new RecceEditorNetworkCandidate("10.0.0.5", "Ethernet", "", 280);
+        Assert.Null(RecceConnectReceiverAddressDecisionService.Select([], _ => throw new InvalidOperationException()));
+        Assert.Equal("192.168.1.20", RecceConnectReceiverAddressDecisionService.Select([wifi], _ => throw new InvalidOperationException()));
+        Assert.Equal("10.0.0.5", RecceConnectReceiverAddressDecisionService.Select([wifi, ethernet], _ => "10.0.0.5"));
+        Assert.Null(RecceConnectReceiverAddressDecisionService.Select([wifi, ethernet], _ => "10.0.0.9"));
+        Assert.Null(RecceConnectReceiverAddressDecisionService.Select([wifi, ethernet], _ => null));
+
+        // A cancelled picker gives no session (the click handler then stops); a non-LAN address (here a
+        // VPN-style 100.64/10 one) is refused.
+        Assert.Null(RecceConnectReceiverPlanService.CreateSession(null));
+        Assert.Throws<InvalidOperationException>(() => RecceConnectReceiverPlanService.CreateSession("100.64.0.1"));
+        IReadOnlyList<string>? advertised = null;
+        RecceConnectReceiverPlanService.CreateSession(" 10.0.0.5 ", (address, hosts) => { advertised = hosts; return null!; });
+        Assert.Equal(["10.0.0.5"], advertised);
+    }
+
     private static RecceEditorReceiverSession StartLoopbackSession()
     {
         var session = new RecceEditorReceiverSession(
