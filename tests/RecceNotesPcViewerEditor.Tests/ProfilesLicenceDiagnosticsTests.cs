@@ -105,6 +105,18 @@ public class ProfilesLicenceDiagnosticsTests
     }
 
     [Fact]
+    public void FileStateLineShowsFileNotesDistanceAndLicence()
+    {
+        var session = new EditorSessionState();
+        session.SetLoadedProject(Path.Combine(Path.GetTempPath(), "rali.recce"), true, "123456");
+        var team = new RecceLicenseSnapshot { Plan = "team", State = "active" };
+
+        Assert.Equal("rali.recce · 0 notas · 0 m · Licença: Team activa",
+            ProjectFileStateTextService.BuildLoadedText(null, Array.Empty<NoteRow>(), session, false, team));
+        Assert.Contains("Demo", ProjectFileStateTextService.BuildInitialText(RecceLicenseSnapshot.CreateDemo("device-1")));
+    }
+
+    [Fact]
     public void StatusAndReportNeverShowTheWholeKeyOrAnOpenCode()
     {
         const string key = "RN-TEAM-ABCD-1234-EF";
