@@ -17,7 +17,7 @@ namespace RecceNotesPcViewerEditor;
 /// </summary>
 internal sealed class RecceNotebookTemplateDesigner : DockPanel
 {
-    private const double CanvasWidth = 640, CanvasHeight = 240, HandleSize = 10, ColumnWidth = .2;
+    private const double CanvasWidth = 640, CanvasHeight = 240, HandleSize = 14, ColumnWidth = .2;
     private static readonly double[] ColumnCentres = [.1, .3, .5, .7, .9];
     // Elements that never share a note are designed apart, so their default places don't collide.
     private static readonly (string Label, RecceNotebookElement[] Elements)[] Kinds =
@@ -54,7 +54,7 @@ internal sealed class RecceNotebookTemplateDesigner : DockPanel
         _kind.SelectionChanged += (_, _) => { _selected.Clear(); Redraw(); };
         var equalGaps = new Button { Content = "Espaçar igual", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(8, 4, 4, 4) };
         equalGaps.Click += (_, _) => EqualGaps();
-        var toolbar = new StackPanel { Orientation = Orientation.Horizontal };
+        var toolbar = new WrapPanel();
         toolbar.Children.Add(_kind);
         toolbar.Children.Add(_snap);
         toolbar.Children.Add(_push);
@@ -63,7 +63,8 @@ internal sealed class RecceNotebookTemplateDesigner : DockPanel
         SetDock(_status, Dock.Bottom);
         Children.Add(toolbar);
         Children.Add(_status);
-        Children.Add(new Border { BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Child = _canvas });
+        // The canvas shrinks to the room it is given; mouse positions stay in canvas units.
+        Children.Add(new Viewbox { StretchDirection = StretchDirection.DownOnly, VerticalAlignment = VerticalAlignment.Top, Child = new Border { BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), Margin = new Thickness(4), Child = _canvas } });
         _canvas.MouseLeftButtonDown += Canvas_MouseLeftButtonDown;
         _canvas.MouseMove += Canvas_MouseMove;
         _canvas.MouseLeftButtonUp += Canvas_MouseLeftButtonUp;
