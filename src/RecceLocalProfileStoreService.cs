@@ -130,6 +130,29 @@ internal sealed class RecceLocalProfileStoreService
         }
     }
 
+    /// <summary>
+    /// Writes a notebook presentation layout into a local profile's file as its
+    /// "presentationLayout", keeping the rest of the file. False when the key names no profile
+    /// file of this store (the fallback profile has none).
+    /// </summary>
+    internal bool SavePresentationLayout(string profileKey, JsonObject presentationLayout)
+    {
+        const string localKeyPrefix = "local:";
+        if (profileKey?.StartsWith(localKeyPrefix, StringComparison.OrdinalIgnoreCase) != true)
+            return false;
+
+        var path = Path.Combine(_storeDirectory, Path.GetFileName(profileKey[localKeyPrefix.Length..]));
+        if (!IsProfileFile(path) || !File.Exists(path))
+            return false;
+
+        var root = JsonNode.Parse(File.ReadAllText(path, Encoding.UTF8)) as JsonObject;
+        if (root?["profile"] is not JsonObject profile)
+            throw new InvalidDataException("O JSON não contém o bloco 'profile'.");
+        profile["presentationLayout"] = presentationLayout.DeepClone();
+        AtomicFileReplacementService.WriteAllTextAtomically(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        return true;
+    }
+
     private JsonObject ReadSelections()
     {
         try
