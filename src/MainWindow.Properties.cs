@@ -546,7 +546,7 @@ public partial class MainWindow
             n.WriteToJson();
 
         RecalculateTotals(syncToMap: true);
-        SendNotesToMap(displayTableEdits: false);
+        SendNotesToMap(fitView: false);
         RecceDiagnosticsService.LogNoteOperation(
             "manual-distance-compensation-restore",
             next,
@@ -562,7 +562,7 @@ public partial class MainWindow
         SyncCardSelection(row, scrollIntoView: true);
         SendNotesToMap();
         SelectNoteOnMap(row.RowKey);
-        UpdateVideoNoteOverlay(row, raised: true);
+        UpdateVideoNoteOverlay(row, forceRefresh: true);
     }
 
     private void UpdateDeleteNoteButtonState()
