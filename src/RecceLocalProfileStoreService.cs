@@ -104,8 +104,8 @@ internal sealed class RecceLocalProfileStoreService
 
     internal string? ResolveSelectedProfileKey(string fingerprint)
     {
-        return ReadSelections().TryGetPropertyValue(fingerprint ?? string.Empty, out var key)
-            ? JsonNodeValueService.GetString(new JsonObject { ["key"] = key?.DeepClone() }, "key", "")
+        return ReadSelections()[fingerprint ?? string.Empty] is JsonValue key && key.TryGetValue<string>(out var profileKey)
+            ? profileKey
             : null;
     }
 
