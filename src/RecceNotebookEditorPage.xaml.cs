@@ -210,7 +210,7 @@ public partial class RecceNotebookEditorPage : UserControl
         try
         {
             var saved = new RecceLocalProfileStoreService(null).SavePresentationLayout(_source.ProfileKey, layout.ToJson());
-            MessageBox.Show(_owner, saved ? "Layout guardado no perfil local." : "O perfil activo não é um perfil local: não há ficheiro de perfil onde guardar o layout.", "Caderno", MessageBoxButton.OK, saved ? MessageBoxImage.Information : MessageBoxImage.Warning);
+            MessageBox.Show(_owner, saved ? "Layout guardado no perfil local. Os outros cadernos passam a usá-lo quando os perfis forem carregados de novo." : "O perfil activo não é um perfil local: não há ficheiro de perfil onde guardar o layout.", "Caderno", MessageBoxButton.OK, saved ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {

@@ -23,7 +23,7 @@ internal static class RecceNotebookEditorPageService
         return start == null || note == null || finish == null ? null : (start, note, finish);
     }
 
-    internal static string StateText(RecceNotebookSymbolAuditState state) => state switch
+    private static string StateText(RecceNotebookSymbolAuditState state) => state switch
     {
         RecceNotebookSymbolAuditState.ExactMatch => "Correspondência exacta",
         RecceNotebookSymbolAuditState.IdentityConflict => "Conflito de identidade",
