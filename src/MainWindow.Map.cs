@@ -52,7 +52,6 @@ public partial class MainWindow : Window
         if (reply?.Type == "ready")
         {
             SendNotesToMap(fitView: true);
-            UpdateLiveVideoPositionOnMap();
         }
         else if (reply?.Type == "select")
         {
@@ -70,8 +69,15 @@ public partial class MainWindow : Window
             MapWebView?.CoreWebView2?.PostWebMessageAsJson(json);
     }
 
-    private void SendNotesToMap(bool fitView = false) =>
+    /// <summary>
+    /// Sends the notes, then the video marker again, since its place on the route follows the
+    /// notes (and a new project's notes come without a video).
+    /// </summary>
+    private void SendNotesToMap(bool fitView = false)
+    {
         PostMapMessage(_mapController.BuildNotesMessage(_notes, fitView, _editNotesEnabled, _routeMode, GetSelectedNoteRow()?.RowKey));
+        UpdateLiveVideoPositionOnMap();
+    }
 
     private void SelectNoteOnMap(int rowKey, bool centerMap = false) =>
         PostMapMessage(_mapController.BuildSelectMessage(rowKey, centerMap));
