@@ -58,7 +58,6 @@ namespace RecceNotesPcViewerEditor
                     imported.Payload,
                     imported.SourceLabel,
                     allowDirectSave: false,
-                    manualOpenCode: null,
                     importStateMode: imported.Contract.ImportStateMode,
                     packageManifest: imported.Manifest,
                     packageContract: imported.Contract,
