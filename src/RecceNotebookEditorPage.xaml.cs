@@ -44,6 +44,7 @@ public partial class RecceNotebookEditorPage : UserControl
         foreach (var element in RecceNotebookBulkElementEditingService.SupportedElements)
             ElementList.Items.Add(new ListBoxItem { Content = ElementLabel(element), Tag = element });
         ElementList.SelectionChanged += (_, _) => ShowSelectedScale();
+        TemplateDesignerTab.Content = new RecceNotebookTemplateDesigner(() => _settings, ApplySettings);
         _loading = false;
         RefreshFromSource();
     }
