@@ -217,7 +217,7 @@ namespace RecceNotesPcViewerEditor
                 string timelineUpdatedAt,
                 IReadOnlyDictionary<NoteRow, long> timelineSnapshot,
                 long? videoStartOffsetMs,
-                string stageStartTimestampIso)
+                string? stageStartTimestampIso)
             {
                 Row = row;
                 GpsSnapshot = gpsSnapshot;
@@ -242,7 +242,7 @@ namespace RecceNotesPcViewerEditor
             internal string TimelineUpdatedAt { get; }
             internal IReadOnlyDictionary<NoteRow, long> TimelineSnapshot { get; }
             internal long? VideoStartOffsetMs { get; }
-            internal string StageStartTimestampIso { get; }
+            internal string? StageStartTimestampIso { get; }
         }
 
         /// <summary>
