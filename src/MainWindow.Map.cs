@@ -84,9 +84,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Places the video marker on the route at the stage time of the current video frame; without
-    /// a loaded and synchronised video, or outside the route's times, the marker is hidden.
+    /// a loaded and synchronised video, or outside the route's times, the marker is hidden. A
+    /// caller that has already worked out the frame's stage time passes it.
     /// </summary>
-    private void UpdateLiveVideoPositionOnMap()
+    private void UpdateLiveVideoPositionOnMap(long? stageMs = null)
     {
         List<RecceTimedGpsPoint> route = _notes
             .Where(note => !note.IsDeleted && note.HasGps)
@@ -98,7 +99,7 @@ public partial class MainWindow : Window
             && _videoStartOffsetMs.HasValue
             && _videoMapPositionService.TryGetPosition(
                 route,
-                _videoMapNoteSyncService.BuildSyncPlan(
+                stageMs ?? _videoMapNoteSyncService.BuildSyncPlan(
                     GetCurrentVideoMs(),
                     GetActiveVideoEngine() == RecceVideoEngineKind.WpfFallback,
                     _isVideoPlaying,

@@ -420,7 +420,7 @@ public partial class MainWindow
         VideoPositionSlider.Value = videoMs;
         _updatingVideoSlider = false;
         VideoTimeText.Text = FormatMs(videoMs) + " / " + FormatMs(_videoDurationMs);
-        UpdateLiveVideoPositionOnMap();
+        UpdateLiveVideoPositionOnMap(plan.StageMs);
         // Without a sync every video time is stage time 0, so nothing follows the notes.
         if (!_videoStartOffsetMs.HasValue)
             return;
