@@ -270,7 +270,9 @@ internal sealed partial class NoteRow
         Json["partialDistance"] = JsonNodeValueService.CreateNumberNode(_partialDistance);
         Json["totalDistance"] = JsonNodeValueService.CreateNumberNode(TotalDistance);
         // START/END hold no direction or grade of their own (see RecceStructuralNoteStorageService).
-        if (!IsStructuralNote)
+        // An angle-only note gets the two keys only once a direction/grade is typed, so its
+        // angle-based display stays.
+        if (!IsStructuralNote && (Json.ContainsKey("direction") || Json.ContainsKey("grade") || !string.IsNullOrWhiteSpace(_directionGrade)))
         {
             var (direction, grade) = DirectionGradeSerializationService.SplitForSave(
                 _directionGrade,

@@ -83,6 +83,19 @@ public class NotesEditingTests
     }
 
     [Fact]
+    public void AngleOnlyNoteGetsDirectionKeysOnlyOnceOneIsTyped()
+    {
+        var row = Row("""{"id":1,"order":0,"partialDistance":50,"capturedAngle":-30}""");
+        row.WriteToJson();
+        Assert.False(row.Json.ContainsKey("direction") || row.Json.ContainsKey("grade"));
+
+        row.DirectionGrade = "l4";
+        row.WriteToJson();
+        Assert.Equal("L", row.Json["direction"]!.GetValue<string>());
+        Assert.Equal("4", row.Json["grade"]!.GetValue<string>());
+    }
+
+    [Fact]
     public void CommitRecalculatesOnlyForDistanceEdits()
     {
         var row = Row("""{"id":1,"order":0,"partialDistance":50,"reccePcEditor":{"noteState":"new"}}""");
