@@ -249,6 +249,12 @@ namespace RecceNotesPcViewerEditor
                 allowDirectSave,
                 contract.ImportStateMode);
 
+            // A canonical-event contract must yield a classification index; otherwise the load
+            // throws before any of the current project's state is replaced.
+            _eventClassificationIndex = contract.UsesCanonicalEventModel
+                ? RecceEventClassificationIndex.TryCreate(preparation.ProjectNode) ??
+                  throw new InvalidDataException("O contrato v2 não contém o índice events/classificationIds esperado.")
+                : null;
             _reccePackOriginalPayload = preparation.ReccePackOriginalPayload;
             _reccePackProjectLocation = preparation.ReccePackProjectLocation;
             _reccePackOriginalManifest = packageManifest;
@@ -266,12 +272,6 @@ namespace RecceNotesPcViewerEditor
             bool showImportWarnings = true)
         {
             _root = projectNode;
-            // A canonical-event contract must yield a classification index; otherwise the load
-            // throws instead of continuing with a partial model.
-            _eventClassificationIndex = _currentPackageContract.UsesCanonicalEventModel
-                ? RecceEventClassificationIndex.TryCreate(projectNode) ??
-                  throw new InvalidDataException("O contrato v2 não contém o índice events/classificationIds esperado.")
-                : null;
             _lastMapPinDragUndo = null;
             LoadProfileChoicesFromPayload(originalPayload, projectNode, sourcePath);
             _session.SetLoadedProject(sourcePath, isReccePack, manualOpenCode);

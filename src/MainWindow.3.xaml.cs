@@ -638,9 +638,9 @@ namespace RecceNotesPcViewerEditor
         }
 
         /// <summary>
-        /// Yields several independent keys per note: one per non-blank id-like field, an "order:"
-        /// key, and a composite "sig:" key. A match on any one counts as the same note, so two
-        /// notes sharing only an order value are treated as duplicates.
+        /// Yields several independent keys per note: one per non-blank id-like field and a
+        /// composite "sig:" key. A match on any one counts as the same note; an order number alone
+        /// is no identity, since a deleted note may share it with a live one.
         /// </summary>
         private static IEnumerable<string> BuildNoteIdentityKeys(JsonObject note)
         {
@@ -655,13 +655,8 @@ namespace RecceNotesPcViewerEditor
                 }
             }
 
-            // int.MinValue marks a missing order; without an order neither the "order:" nor the
-            // "sig:" key is produced.
+            // int.MinValue marks a missing order; without an order no "sig:" key is produced.
             int order = GetInt(note, "order", int.MinValue);
-            if (order != int.MinValue)
-            {
-                yield return "order:" + order.ToString(CultureInfo.InvariantCulture);
-            }
 
             // decimal.MinValue stands for a missing distance so notes lacking a distance still
             // form a comparable signature.

@@ -408,7 +408,12 @@ public partial class MainWindow
         {
             RecceVideoPlaybackControlService.Pause(GetActiveVideoEngine(), _vlcMediaPlayer, VideoPlayer, _videoWebViewCommandService, _videoTimeline);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // The video is still playing, so the state is left as playing.
+            RecceDiagnosticsService.LogException("Video / pause", ex);
+            return;
+        }
 
         _videoCurrentMs = pausedAtMs;
         _isVideoPlaying = false;

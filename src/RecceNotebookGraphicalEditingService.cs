@@ -66,6 +66,9 @@ internal static class RecceNotebookGraphicalEditingService
         foreach (var relation in active)
         {
             var moving = boxes[relation.Key];
+            // The clearance floor on the gap can push a box past the page edge; that layout is
+            // refused like an overlap.
+            if (moving.Right > 1 + 1e-9) return new(false, original);
             // The reference is skipped because the moving box sits exactly gap from it, which may
             // be less than clearance.
             if (boxes.Values.Any(other =>

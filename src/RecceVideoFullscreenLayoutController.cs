@@ -32,6 +32,7 @@ namespace RecceNotesPcViewerEditor
             private Visibility VideoToggleVisibility { get; init; }
             private Visibility NotesDockVisibility { get; init; }
             private Visibility MainHorizontalSplitterVisibility { get; init; }
+            private Visibility VideoPanelVisibility { get; init; }
             private GridLength MainContentRowHeight { get; init; }
             private GridLength MainSplitterRowHeight { get; init; }
             private GridLength NotesContentRowHeight { get; init; }
@@ -136,6 +137,7 @@ namespace RecceNotesPcViewerEditor
                     VideoPanelRowMinHeight = videoPanelRow?.MinHeight ?? 0,
 
                     MainLayoutMargin = mainLayoutGrid?.Margin ?? new Thickness(0),
+                    VideoPanelVisibility = videoPanelBorder?.Visibility ?? Visibility.Visible,
                     VideoPanelPadding = videoPanelBorder?.Padding ?? new Thickness(0),
                     VideoPanelCornerRadius = videoPanelBorder?.CornerRadius ?? new CornerRadius(0),
                     VideoSurfaceCornerRadius = videoSurfaceBorder?.CornerRadius ?? new CornerRadius(0)
@@ -259,6 +261,7 @@ namespace RecceNotesPcViewerEditor
 
                 if (videoPanelBorder != null)
                 {
+                    videoPanelBorder.Visibility = VideoPanelVisibility;
                     videoPanelBorder.Padding = VideoPanelPadding;
                     videoPanelBorder.CornerRadius = VideoPanelCornerRadius;
                 }
@@ -521,8 +524,8 @@ namespace RecceNotesPcViewerEditor
 
             if (videoPanelBorder != null)
             {
-                // Forced visible because the video panel may have been hidden by its toggle; its
-                // previous visibility is not in the snapshot, so after leaving it stays visible.
+                // Forced visible because the video panel may have been hidden by its toggle; the
+                // snapshot puts its previous visibility back on leaving.
                 videoPanelBorder.Visibility = Visibility.Visible;
                 videoPanelBorder.Padding = new Thickness(0);
                 videoPanelBorder.CornerRadius = new CornerRadius(0);

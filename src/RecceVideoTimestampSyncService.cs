@@ -146,7 +146,7 @@ internal sealed class RecceVideoTimestampSyncService
         if (TryParseDateTimeOffset(GetString(obj, "capturedAtLocal", ""), out timestamp))
             return true;
 
-        if (TryParseDateTimeOffset(GetString(obj, "capturedAtUtc", ""), out timestamp))
+        if (TryParseDateTimeOffset(GetString(obj, "capturedAtUtc", ""), out timestamp, DateTimeStyles.AssumeUniversal))
             return true;
 
         return false;
@@ -202,16 +202,16 @@ internal sealed class RecceVideoTimestampSyncService
     /// </summary>
     public long? TryGetNoteTimeMs(JsonObject obj)
     {
-        if (DateTimeOffset.TryParse(GetString(obj, "capturedAtLocal", ""), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var capturedAtLocal))
+        if (TryParseDateTimeOffset(GetString(obj, "capturedAtLocal", ""), out var capturedAtLocal))
             return capturedAtLocal.ToUnixTimeMilliseconds();
 
-        if (DateTimeOffset.TryParse(GetString(obj, "capturedAtUtc", ""), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var capturedAtUtc))
+        if (TryParseDateTimeOffset(GetString(obj, "capturedAtUtc", ""), out var capturedAtUtc, DateTimeStyles.AssumeUniversal))
             return capturedAtUtc.ToUnixTimeMilliseconds();
 
         return TryParseRelativeTimeMs(GetString(obj, "time", ""));
     }
 
-    private static bool TryParseDateTimeOffset(string value, out DateTimeOffset timestamp)
+    private static bool TryParseDateTimeOffset(string value, out DateTimeOffset timestamp, DateTimeStyles zoneless = DateTimeStyles.AssumeLocal)
     {
         timestamp = default;
         if (string.IsNullOrWhiteSpace(value))
@@ -231,14 +231,15 @@ internal sealed class RecceVideoTimestampSyncService
         };
 
         // Day-first formats are tried before invariant and then current-culture parsing, so
-        // "03/04/2024" reads as 3 April.
-        if (DateTimeOffset.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out timestamp))
+        // "03/04/2024" reads as 3 April. A value with no zone takes the given one (local unless
+        // the caller reads a UTC field).
+        if (DateTimeOffset.TryParseExact(value, formats, CultureInfo.InvariantCulture, zoneless, out timestamp))
             return true;
 
-        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out timestamp))
+        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, zoneless, out timestamp))
             return true;
 
-        if (DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out timestamp))
+        if (DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, zoneless, out timestamp))
             return true;
 
         return false;

@@ -71,5 +71,9 @@ public class NotebookDesignerTests
         var blocked = ApplyCommonRelativeGap([B("A", 0, .1), B("B", .3, .1), B("D", .2, .02)], [new("B", "A", 0)], .05);
         Assert.False(blocked.Success);
         Assert.Equal(.3, blocked.Boxes["B"].X, 9);
+
+        var offPage = ApplyCommonRelativeGap([B("A", .7, .25), B("B", 0, .1)], [new("B", "A", 0)], .05);
+        Assert.False(offPage.Success);
+        Assert.Equal(0, offPage.Boxes["B"].X, 9);
     }
 }

@@ -120,6 +120,27 @@ public class VideoTests : IDisposable
     }
 
     [Fact]
+    public void CaptureTimesWithoutAZoneReadUtcAsUtcAndLocalDayFirst()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var start = Note(0, """{"order":0,"noteKind":"START","capturedAtUtc":"2024-05-01 10:02:30"}""");
+            Assert.Equal(150_000, _sync.BuildManualTimestampSyncPlan(new List<NoteRow> { start }, _videoPath).StartOffsetMs);
+            var local = Note(1, """{"order":1,"capturedAtLocal":"03/04/2024 10:00:00"}""");
+            Assert.True(_sync.TryGetAbsoluteNoteTimestamp(local.Json, out var absolute));
+            Assert.Equal(absolute.ToUnixTimeMilliseconds(), _sync.TryGetNoteTimeMs(local.Json));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
     public void VideoAndStageTimesConvertThroughTheOffsetAndAdjustment()
     {
         var controller = new RecceVideoController();
