@@ -178,15 +178,15 @@ internal static class ProfileLoadService
 
         foreach (var item in arr.OfType<JsonObject>())
         {
-            var sid = RecceSymbolDefinition.FromJsonSymbol(item);
-            if (sid is null || string.IsNullOrWhiteSpace(sid.Id))
+            var symbol = RecceSymbolDefinition.FromJsonSymbol(item);
+            if (symbol is null || string.IsNullOrWhiteSpace(symbol.Id))
             {
                 continue;
             }
 
-            if (!target.TryGetValue(sid.Id, out var existing) || !existing.HasDrawing)
+            if (!target.TryGetValue(symbol.Id, out var existing) || !existing.HasDrawing)
             {
-                target[sid.Id] = sid;
+                target[symbol.Id] = symbol;
             }
         }
     }
