@@ -170,7 +170,7 @@ public sealed class RecceProfileContext
     {
         var style = new JsonObject { ["leftLabel"] = LeftLabel, ["rightLabel"] = RightLabel };
         var styles = new JsonArray { style };
-        var settingsProfile = new JsonObject
+        var distanceAndSpeed = new JsonObject
         {
             ["distanceIncrementMeters"] = DistanceIncrementMeters
         };
@@ -202,7 +202,7 @@ public sealed class RecceProfileContext
         {
             ["profileName"] = ProfileName,
             ["noteStyles"] = styles.DeepClone(),
-            ["distanceAndSpeed"] = settingsProfile,
+            ["distanceAndSpeed"] = distanceAndSpeed,
             ["capturePreferences"] = capturePreferences,
             ["startEnd"] = startEnd,
             ["grades"] = gradeRules,
