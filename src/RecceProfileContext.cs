@@ -211,7 +211,7 @@ public sealed class RecceProfileContext
         };
         profile["presentationLayout"] = PresentationLayout.ToJson();
 
-        var root = new JsonObject
+        return new JsonObject
         {
             ["format"] = "reccenotes.settingsProfile",
             ["version"] = 1,
@@ -222,7 +222,6 @@ public sealed class RecceProfileContext
             ["symbolLibrary"] = new JsonObject { ["items"] = new JsonArray(Symbols.Values.OrderBy(s => s.DisplayLabel, StringComparer.OrdinalIgnoreCase).Select(s => s.ToJsonSymbol()).ToArray()) },
             ["presetButtons"] = new JsonArray(QuickButtons.OrderBy(b => b.Slot).Select(b => b.ToJsonButton()).ToArray())
         };
-        return root;
     }
 
     private static JsonObject? FirstObject(JsonArray? arr) => arr?.OfType<JsonObject>().FirstOrDefault();
