@@ -116,7 +116,7 @@ internal sealed class RecceVideoTimestampSyncService
 
             if (TryGetAbsoluteNoteTimestamp(note.Json, out timestamp))
             {
-                label = $"START";
+                label = "START";
                 return true;
             }
         }
