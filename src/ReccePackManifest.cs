@@ -81,7 +81,7 @@ public sealed class ReccePackManifest
             throw new InvalidDataException("Manifesto Recce inválido: encryption.nonce não tem 12 bytes.");
         }
 
-        if (!string.IsNullOrWhiteSpace(Encryption.Tag) && DecodeBase64(Encryption.Tag, "encryption.tag", minimumBytes: 16).Length != 16)
+        if (!string.IsNullOrWhiteSpace(Encryption.Tag) && DecodeBase64(Encryption.Tag, "encryption.tag", minimumBytes: RecceProjectPackageOpenService.TagBytes).Length != RecceProjectPackageOpenService.TagBytes)
         {
             throw new InvalidDataException("Manifesto Recce inválido: encryption.tag não tem 16 bytes.");
         }

@@ -139,7 +139,7 @@ internal static class ReccePackageContractService
         RequireEqual("gzip", manifest.ResolveCompression(), "manifest.compression");
         // The key-derivation iteration count must match exactly; a higher value is rejected as
         // well.
-        RequireEqual(310000, manifest.Encryption.Iterations, "manifest.encryption.iterations");
+        RequireEqual(RecceProjectPackageSaveService.Iterations, manifest.Encryption.Iterations, "manifest.encryption.iterations");
         // Salt, nonce and tag are checked by decoded byte length, not by the length of their
         // Base64 text.
         ValidateAndroidEncryptionSizes(manifest.Encryption);
@@ -560,7 +560,7 @@ internal static class ReccePackageContractService
         // The tag is optional. When it is present, it must decode to exactly 16 bytes.
         if (!string.IsNullOrWhiteSpace(encryption.Tag))
         {
-            RequireBase64Length(encryption.Tag!, 16, "manifest.encryption.tag");
+            RequireBase64Length(encryption.Tag!, RecceProjectPackageOpenService.TagBytes, "manifest.encryption.tag");
         }
     }
 
