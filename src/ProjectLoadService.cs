@@ -23,7 +23,7 @@ internal static class ProjectLoadService
     {
         if (string.Equals(manifest?.SchemaVersion, "recce-notes-android-baseline-2", StringComparison.OrdinalIgnoreCase) &&
             string.Equals(manifest?.PayloadContract?.Kind, "android-definitive-baseline", StringComparison.OrdinalIgnoreCase) &&
-            manifest?.PayloadContract?.Version == 2)
+            manifest?.PayloadContract?.Version == ReccePackageContractService.AndroidContractVersion)
         {
             return RecceProjectImportStateMode.CleanAndroidBase;
         }

@@ -117,7 +117,7 @@ namespace RecceNotesPcViewerEditor
             return new JsonObject
             {
                 ["kind"] = "recce-editor-document",
-                ["version"] = 1,
+                ["version"] = ReccePackageContractService.EditorContractVersion,
                 ["documentState"] = documentState,
                 ["definitiveOnAndroid"] = false,
                 ["editorBaselineClean"] = false,
@@ -125,7 +125,7 @@ namespace RecceNotesPcViewerEditor
                 {
                     ["schemaVersion"] = "recce-notes-android-baseline-2",
                     ["kind"] = "android-definitive-baseline",
-                    ["version"] = 2
+                    ["version"] = ReccePackageContractService.AndroidContractVersion
                 }
             };
         }
