@@ -50,7 +50,7 @@ namespace RecceNotesPcViewerEditor
 
             if (ProjectNodeDiscoveryService.TryFindProjectNode(payload, out var project))
             {
-                return project!;
+                return project;
             }
 
             throw new InvalidDataException("O ficheiro Recce não contém uma estrutura de Rally/Classificativas compatível com o RecceEditor.");
