@@ -487,7 +487,7 @@ namespace RecceNotesPcViewerEditor
                 saveStep = finalizeChanges ? "finalize-start-end-state" : "prepare-draft-state";
                 // A final save builds a separate payload from _root; a draft saves _root as it
                 // stands, keeping suppressed notes and modification states for further review.
-                var stateP4 = finalizeChanges
+                var stateRoot = finalizeChanges
                     ? RecceFinalSaveStateService.CreateFinalSavePayload(_root)
                     : _root;
 
@@ -495,8 +495,8 @@ namespace RecceNotesPcViewerEditor
                 // Final saves and canonical-event contracts get a plain clone; only legacy drafts
                 // go through the Android delete-state adapter.
                 var draftRoot = finalizeChanges || _currentPackageContract.UsesCanonicalEventModel
-                    ? JsonNodeCloneService.CloneObject(stateP4)
-                    : RecceAndroidDeleteStateAdapter.PrepareAndroidDeleteStateForExport(stateP4);
+                    ? JsonNodeCloneService.CloneObject(stateRoot)
+                    : RecceAndroidDeleteStateAdapter.PrepareAndroidDeleteStateForExport(stateRoot);
                 // Packages opened from a .recce file are rewrapped in their original envelope at
                 // the captured project location, so fields outside the project node round-trip.
                 var payloadToSave = _session.CurrentSourceIsReccePack
