@@ -425,9 +425,7 @@ namespace RecceNotesPcViewerEditor
         {
             // The suffix is normalised twice, here and again inside SplitDirectionAndGrade. The
             // input is upper-cased, so a lower-case "dg" becomes "DG" before it is split.
-            var (splitDirection, splitGrade) = SplitDirectionAndGrade(NormalizeDuplicatedDirectionGradeSuffix((directionGrade ?? string.Empty).Trim()));
-            string direction = splitDirection;
-            string grade = splitGrade;
+            var (direction, grade) = SplitDirectionAndGrade(NormalizeDuplicatedDirectionGradeSuffix((directionGrade ?? string.Empty).Trim()));
 
             bool hasGrade = !string.IsNullOrWhiteSpace(grade);
             // These checks test whether the keys exist, not whether they hold values. A note with

@@ -71,7 +71,7 @@ namespace RecceNotesPcViewerEditor
 
             return (selectedRally,
                     selectedClassification,
-                    selectedIndex >= 0 ? selectedIndex : (int?)null);
+                    selectedIndex >= 0 ? selectedIndex : null);
         }
 
         private void LoadClassifications()
