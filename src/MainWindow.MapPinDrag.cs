@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         row.SetStageElapsedMs(estimatedFinishMs);
         row.Json["stageElapsedMs"] = estimatedFinishMs;
         JsonObject ext = GetOrCreateObject(row.Json, "reccePcEditor");
-        ext["structuralTimelineSource"] = "map_route_projection_estimate";
+        ext["structuralTimelineSource"] = RecceStructuralNoteMapTimelineService.MapDragEstimateSource;
         ext["structuralTimelineUpdatedAt"] = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
         detail = "boundary=finish · ratio="
             + ratio.ToString("0.###", CultureInfo.InvariantCulture)
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
         WriteVideoSyncMetadataToCurrentClassification("map-start", forceTimestamp: true);
 
         JsonObject ext = GetOrCreateObject(row.Json, "reccePcEditor");
-        ext["structuralTimelineSource"] = "map_route_projection_estimate";
+        ext["structuralTimelineSource"] = RecceStructuralNoteMapTimelineService.MapDragEstimateSource;
         ext["structuralTimelineUpdatedAt"] = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
 
         detail = "boundary=start · ratio="

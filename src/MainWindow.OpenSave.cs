@@ -595,7 +595,7 @@ namespace RecceNotesPcViewerEditor
             try
             {
                 var full = Path.GetFullPath(_session.CurrentPath);
-                return string.Equals(Path.GetExtension(full), ".recce", StringComparison.OrdinalIgnoreCase) ? full : null;
+                return string.Equals(Path.GetExtension(full), RecceFileContract.PrimaryExtension, StringComparison.OrdinalIgnoreCase) ? full : null;
             }
             catch { return null; }
         }

@@ -17,7 +17,7 @@ public static class RecceFileDialogService
         {
             Title = "Abrir ficheiro Recce",
             Filter = "Ficheiro Recce (*.recce)|*.recce|Ficheiro Recce legacy (*.reccepack)|*.reccepack|Projecto JSON legacy (*.json)|*.json|Todos os ficheiros (*.*)|*.*",
-            DefaultExt = ".recce"
+            DefaultExt = RecceFileContract.PrimaryExtension
         };
 
         return dialog.ShowDialog(owner) == true
@@ -37,7 +37,7 @@ public static class RecceFileDialogService
         {
             Title = "Guardar Como",
             Filter = "Ficheiro Recce (*.recce)|*.recce|Todos os ficheiros (*.*)|*.*",
-            DefaultExt = ".recce",
+            DefaultExt = RecceFileContract.PrimaryExtension,
             AddExtension = true,
             FileName = RecceFileContract.BuildDefaultExportFileName()
         };
