@@ -368,7 +368,7 @@ namespace RecceNotesPcViewerEditor
             }
         }
 
-        private void SaveReccePackAs_Click(object sender, RoutedEventArgs e)
+        private void SaveDraftReccePack_Click(object sender, RoutedEventArgs e)
         {
             TrySaveCurrentProjectToCurrentReccePack(false);
         }
