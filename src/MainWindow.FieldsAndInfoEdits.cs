@@ -733,7 +733,7 @@ namespace RecceNotesPcViewerEditor
             return RallyStageSelectionService.BuildClassificationRallyName(obj);
         }
 
-        private async void ConnectRecceNotes_Click(object sender, RoutedEventArgs e)
+        private async void DownloadFromRecceNotesPro_Click(object sender, RoutedEventArgs e)
         {
             const string serverBaseUrl = "http://server.example/api/v1";
             const string apiToken = "YOUR_API_TOKEN";
