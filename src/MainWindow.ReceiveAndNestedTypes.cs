@@ -146,7 +146,7 @@ namespace RecceNotesPcViewerEditor
             }
         }
 
-        private void BuildTransferTextPanel(string textOnly, IReadOnlyList<RecceSymbolDefinition> symbols, StackPanel panel, double overlayScale)
+        private void AddOverlayAnnotation(string textOnly, IReadOnlyList<RecceSymbolDefinition> symbols, StackPanel panel, double overlayScale)
         {
             // When symbols exist they replace the text entirely; the text is drawn only when there
             // are no symbols.
@@ -154,16 +154,16 @@ namespace RecceNotesPcViewerEditor
             {
                 foreach (var symbol in symbols)
                 {
-                    BuildTransferSymbolPanel(symbol, panel, overlayScale);
+                    AddOverlaySymbol(symbol, panel, overlayScale);
                 }
 
                 return;
             }
 
-            AddTransferNoteText(textOnly, panel, overlayScale);
+            AddOverlayNoteText(textOnly, panel, overlayScale);
         }
 
-        private void AddTransferNoteText(string value, StackPanel panel, double overlayScale)
+        private void AddOverlayNoteText(string value, StackPanel panel, double overlayScale)
         {
             var trimmed = (value ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(trimmed))
@@ -189,7 +189,7 @@ namespace RecceNotesPcViewerEditor
             panel.Children.Add(block);
         }
 
-        private void BuildTransferSymbolPanel(RecceSymbolDefinition symbol, StackPanel panel, double overlayScale)
+        private void AddOverlaySymbol(RecceSymbolDefinition symbol, StackPanel panel, double overlayScale)
         {
             // Symbols are drawn 30 units high, scaled with the overlay, and use the same spacing
             // rule as text.

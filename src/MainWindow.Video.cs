@@ -528,12 +528,12 @@ public partial class MainWindow
     {
         panel.Children.Clear();
         var scale = Math.Clamp(VideoSurfaceBorder.ActualHeight / 360d, 0.6d, 2d);
-        AddTransferNoteText((note.PartialDistance > 0 ? note.PartialDistance.ToString("0.##", CultureInfo.InvariantCulture) + " " : "") + note.DirectionGrade, panel, scale);
+        AddOverlayNoteText((note.PartialDistance > 0 ? note.PartialDistance.ToString("0.##", CultureInfo.InvariantCulture) + " " : "") + note.DirectionGrade, panel, scale);
         var annotations = new[] { (note.Suffix1TextOnly, note.Annotation1EditText), (note.Suffix2TextOnly, note.Annotation2EditText), (note.Suffix3TextOnly, note.Annotation3EditText) };
         for (var index = 0; index < annotations.Length; index++)
         {
             var symbols = ResolveSymbolDefinitionsForAnnotation(note.Json, index + 1, annotations[index].Item2).Where(symbol => symbol.HasDrawing).ToList();
-            BuildTransferTextPanel(annotations[index].Item1, symbols, panel, scale);
+            AddOverlayAnnotation(annotations[index].Item1, symbols, panel, scale);
         }
     }
 
