@@ -75,9 +75,8 @@ internal static class RecceFinalSaveStateService
     {
         // Collapses whatever kind the note carried into its active equivalent, so no deleted or
         // edited kind reaches the export.
-        var activeKind = RecceAndroidDeleteStateAdapter.GetActiveNoteKind(
+        note["noteKind"] = RecceAndroidDeleteStateAdapter.GetActiveNoteKind(
             RecceAndroidDeleteStateAdapter.ReadNoteKind(note));
-        note["noteKind"] = activeKind;
 
         // Do not emit deleted/edit states as ordinary note fields; the saved
         // .recce must stay structurally well formed.
