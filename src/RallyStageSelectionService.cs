@@ -140,10 +140,10 @@ internal static class RallyStageSelectionService
     public static string BuildClassificationRallyName(JsonObject obj)
     {
         var fichaObj = obj["ficha"] as JsonObject;
-        var rup = GetString(fichaObj, "eventName", GetString(obj, "eventName", ""));
-        if (!string.IsNullOrWhiteSpace(rup))
+        var eventName = GetString(fichaObj, "eventName", GetString(obj, "eventName", ""));
+        if (!string.IsNullOrWhiteSpace(eventName))
         {
-            return rup.Trim();
+            return eventName.Trim();
         }
 
         return "Rally sem nome";
