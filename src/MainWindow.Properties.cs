@@ -622,13 +622,13 @@ public partial class MainWindow
 
             if (_root?["classifications"] is JsonArray classifications)
             {
-                foreach (var classification in classifications.OfType<JsonObject>().SelectMany(c =>
+                foreach (var note in classifications.OfType<JsonObject>().SelectMany(c =>
                     (c["notes"] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>()))
                 {
                     // Packet-derived choices offer the combinations seen, each direction alone,
                     // every direction-grade cross product, and grades seen without a direction.
-                    var direction = GetString(classification, "direction", "").Trim().ToUpperInvariant();
-                    var grade = GetString(classification, "grade", "").Trim().ToUpperInvariant();
+                    var direction = GetString(note, "direction", "").Trim().ToUpperInvariant();
+                    var grade = GetString(note, "grade", "").Trim().ToUpperInvariant();
                     Yield(direction + grade);
                     if (!string.IsNullOrWhiteSpace(direction)) directions.Add(direction);
                     if (!string.IsNullOrWhiteSpace(grade)) grades.Add(grade);
