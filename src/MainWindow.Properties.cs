@@ -269,7 +269,7 @@ public partial class MainWindow
     {
         // Runtime restore can already rebuild the carry, but persisted exports need an explicit
         // per-row baseline. Without this, saving a mid-chain receiver could later preserve its
-        // modified values as the baseline instead of its original imported JN value.
+        // modified values as the baseline instead of its original imported JSON value.
         if (row.EditState == NoteEditState.New)
             return;
 
@@ -611,7 +611,7 @@ public partial class MainWindow
                 yieldValues.Add(token);
         }
 
-        // Unknown/auto-detect: candidates come from the packet JN direction/grade data.
+        // Unknown/auto-detect: candidates come from the packet JSON direction/grade data.
         if (_currentPackageContract.UsesCanonicalEventModel &&
             !(ProfileCombo.SelectedItem is RecceProfileChoice))
         {
