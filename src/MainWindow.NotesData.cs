@@ -221,8 +221,7 @@ public partial class MainWindow
         }
 
         // A classification with no "notes" array gets an empty one, so inserting still works.
-        var notesValue = _currentClassification.Json["notes"];
-        var noteArray = notesValue as JsonArray;
+        var noteArray = _currentClassification.Json["notes"] as JsonArray;
         if (noteArray == null)
         {
             noteArray = new JsonArray();
@@ -341,8 +340,7 @@ public partial class MainWindow
             return;
         }
 
-        var notesValue = _currentClassification.Json["notes"];
-        var noteArray = notesValue as JsonArray;
+        var noteArray = _currentClassification.Json["notes"] as JsonArray;
         if (noteArray == null)
         {
             noteArray = new JsonArray();
@@ -408,8 +406,7 @@ public partial class MainWindow
             return;
         }
 
-        var notesValue = _currentClassification.Json["notes"];
-        var noteArray = notesValue as JsonArray;
+        var noteArray = _currentClassification.Json["notes"] as JsonArray;
         if (noteArray == null)
         {
             noteArray = new JsonArray();
