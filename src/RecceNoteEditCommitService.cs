@@ -3,10 +3,8 @@ namespace RecceNotesPcViewerEditor;
 /// <summary>
 /// Coordena commits de uma edição de campo já confirmada.
 ///
-/// A classe não lê labels, campos nem botões de produção. Ela recebe somente
+/// A classe não lê labels, campos nem botões da janela. Ela recebe somente
 /// ações que compartilham a ordem válida entre JSON, totalizadores e mapa.
-/// Isso preserva o comportamento da janela enquanto remove orquestração larga
-/// do MainWindow.
 /// </summary>
 internal sealed class RecceNoteEditCommitService
 {
