@@ -71,9 +71,9 @@ public sealed class RecceNotebookPresentationLayout
         var template = FindObject(presentationLayout, "template") ?? presentationLayout;
         // If no element object is found under any name, the whole profile is ignored and the
         // classic layout is returned with its default source label.
-        bool hasYellowboardElements = Enum.GetValues<RecceNotebookElement>()
+        bool hasElementObjects = Enum.GetValues<RecceNotebookElement>()
             .Any(element => FindElementObject(template, element) != null);
-        if (!hasYellowboardElements)
+        if (!hasElementObjects)
         {
             return Classic;
         }
