@@ -17,7 +17,7 @@ internal static class RecceNotebookVisualMetadataService
         ArgumentNullException.ThrowIfNull(note);
         // A missing object, a non-boolean value or false all read as false, so malformed data
         // never throws here.
-        return note["visual"] is JsonObject visual &&
+        return note[VisualObjectName] is JsonObject visual &&
                visual[PreviousLinePropertyName] is JsonValue value &&
                value.TryGetValue<bool>(out var enabled) &&
                enabled;
@@ -26,12 +26,12 @@ internal static class RecceNotebookVisualMetadataService
     internal static void SetNotebookPreviousLine(JsonObject note, bool value)
     {
         ArgumentNullException.ThrowIfNull(note);
-        if (note["visual"] is not JsonObject visual)
+        if (note[VisualObjectName] is not JsonObject visual)
         {
             // Creates or replaces the visual object when it is absent or not an object, discarding
             // any non-object value stored there.
             visual = [];
-            note["visual"] = visual;
+            note[VisualObjectName] = visual;
         }
 
         visual[PreviousLinePropertyName] = value;
@@ -41,7 +41,7 @@ internal static class RecceNotebookVisualMetadataService
     {
         // A key set to false still counts as metadata, because only presence is checked.
         return EnumerateClassificationNotes(project).Any(note =>
-            note["visual"] is JsonObject visual &&
+            note[VisualObjectName] is JsonObject visual &&
             visual.ContainsKey(PreviousLinePropertyName));
     }
 
@@ -76,7 +76,7 @@ internal static class RecceNotebookVisualMetadataService
                 var note = orderedNotes[index];
                 // A note without the property, or with an explicit null, breaks the run, so a
                 // continuation may follow it.
-                if (note["visual"] is not JsonObject visual || !visual.TryGetPropertyValue(PreviousLinePropertyName, out var rawValue) || rawValue is null)
+                if (note[VisualObjectName] is not JsonObject visual || !visual.TryGetPropertyValue(PreviousLinePropertyName, out var rawValue) || rawValue is null)
                 {
                     previousContinuous = false;
                     continue;
