@@ -35,7 +35,7 @@ internal static class RecceNotebookCompositionService
             RecceNotebookNote? Slot(int position) => position < slots.Count ? slots[position] : null;
             rows.Add(new RecceNotebookVisualRow(rows.Count, line[0], slots[0], Slot(1), Distance(slots[0], settings), Distance(Slot(1), settings), Slot(2), Distance(Slot(2), settings)));
         }
-        var sheets = rows.Chunk(Math.Clamp(settings.RowsPerPage, 4, 8)).Select(sheet => (IReadOnlyList<RecceNotebookVisualRow>)sheet).ToList();
+        var sheets = rows.Chunk(Math.Clamp(settings.RowsPerPage, 4, 8)).ToList();
         return new RecceNotebookDocument(source, settings, audit, sheets);
     }
 
