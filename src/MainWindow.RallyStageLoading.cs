@@ -328,8 +328,8 @@ namespace RecceNotesPcViewerEditor
             _loadingUi = true;
             try
             {
-                var c = _currentClassification.Json;
-                var ficha = c["ficha"] as JsonObject;
+                var classification = _currentClassification.Json;
+                var ficha = classification["ficha"] as JsonObject;
 
                 // An orphan stage forces the rally edit lock off; it is never turned back on here.
                 if (_currentClassification.IsOrphan)
@@ -350,9 +350,9 @@ namespace RecceNotesPcViewerEditor
                     RallyLocationBox.Text = GetString(ficha, "eventLocation", GetString(_root, "eventLocation", ""));
                     RallyObservationsBox.Text = GetString(ficha, "eventObservations", GetString(_root, "eventObservations", ""));
                 }
-                StageNameBox.Text = GetString(ficha, "stageName", GetString(c, "name", ""));
+                StageNameBox.Text = GetString(ficha, "stageName", GetString(classification, "name", ""));
                 StageNumberBox.Text = GetString(ficha, "stageNumber", "");
-                StageDateBox.Text = GetString(ficha, "stageDate", GetString(c, "createdAt", ""));
+                StageDateBox.Text = GetString(ficha, "stageDate", GetString(classification, "createdAt", ""));
                 StageTimeBox.Text = GetString(ficha, "schedule", "");
                 // With an event index the stage fields use "location" and "observations"; without
                 // one they use the "stage"-prefixed keys.
@@ -366,9 +366,9 @@ namespace RecceNotesPcViewerEditor
                 _activeNoteController.Reset();
                 _notes.Clear();
 
-                bool deletedNotesIntegrated = EnsureDeletedNotesAreVisibleInStage(c);
+                bool deletedNotesIntegrated = EnsureDeletedNotesAreVisibleInStage(classification);
 
-                var notes = c["notes"] as JsonArray;
+                var notes = classification["notes"] as JsonArray;
                 if (notes != null)
                 {
                     int displayOrder = 0;
