@@ -39,9 +39,9 @@ namespace RecceNotesPcViewerEditor
         {
             if (arr == null) return;
 
-            foreach (JsonObject so in arr.OfType<JsonObject>())
+            foreach (JsonObject symbolNode in arr.OfType<JsonObject>())
             {
-                var def = RecceSymbolDefinition.FromJsonSymbol(so);
+                var def = RecceSymbolDefinition.FromJsonSymbol(symbolNode);
                 if (def == null || string.IsNullOrWhiteSpace(def.Id)) continue;
 
                 // A later definition replaces an earlier one with the same Id only while the
