@@ -685,7 +685,7 @@ namespace RecceNotesPcViewerEditor
                 // Items with an event object take the event's name. Orphans keep their current
                 // RallyName. All others derive it from their classification JSON.
                 item.RallyName = item.EventJson is not null
-                    ? GetString(item.EventJson!, "name", "")
+                    ? GetString(item.EventJson, "name", "")
                     : item.IsOrphan
                         ? item.RallyName
                         : BuildClassificationRallyName(item.Json);
