@@ -97,8 +97,7 @@ internal static class RecceNotebookGraphicalEditingService
         if (!allowPush)
         {
             // Ordinary drag keeps the commit atomic: either the requested graph is already valid or nothing changes.
-            var collision = FindCollision(boxes.Values, clearance);
-            return collision is null ? new(true, boxes) : new(false, original);
+            return FindCollision(boxes.Values, clearance) is null ? new(true, boxes) : new(false, original);
         }
 
         // The dominant drag axis decides the push direction.
