@@ -9,7 +9,7 @@ namespace RecceNotesPcViewerEditor;
 
 /// <summary>
 /// Ponte fina entre as notas já carregadas pelo RecceEditor e a superfície de caderno partilhada.
-/// A tab apenas lê o estado actual; o caderno existente forward centraliza cálculo/persistência.
+/// A tab apenas lê o estado actual; o caderno existente centraliza cálculo/persistência.
 /// </summary>
 public partial class MainWindow
 {
