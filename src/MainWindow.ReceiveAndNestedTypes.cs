@@ -27,7 +27,7 @@ namespace RecceNotesPcViewerEditor
             }
 
             var address = RecceConnectUiService.SelectReceiverAddress(this);
-            await using var session = RecceConnectReceiverPlanService.CreateSession(address);
+            await using var session = RecceConnectReceiverSessionService.CreateSession(address);
             if (session is null) return;
             Window? waitingDialog = null;
             try

@@ -117,7 +117,7 @@ namespace RecceNotesPcViewerEditor
         }
     }
 
-    internal static class RecceConnectReceiverPlanService
+    internal static class RecceConnectReceiverSessionService
     {
         internal static RecceEditorReceiverSession? CreateSession(
             string? selectedAddress,

@@ -70,10 +70,10 @@ public class TabletConnectTests
 
         // A cancelled picker gives no session (the click handler then stops); a non-LAN address (here a
         // VPN-style 100.64/10 one) is refused.
-        Assert.Null(RecceConnectReceiverPlanService.CreateSession(null));
-        Assert.Throws<InvalidOperationException>(() => RecceConnectReceiverPlanService.CreateSession("100.64.0.1"));
+        Assert.Null(RecceConnectReceiverSessionService.CreateSession(null));
+        Assert.Throws<InvalidOperationException>(() => RecceConnectReceiverSessionService.CreateSession("100.64.0.1"));
         IReadOnlyList<string>? advertised = null;
-        RecceConnectReceiverPlanService.CreateSession(" 10.0.0.5 ", (address, hosts) => { advertised = hosts; return null!; });
+        RecceConnectReceiverSessionService.CreateSession(" 10.0.0.5 ", (address, hosts) => { advertised = hosts; return null!; });
         Assert.Equal(["10.0.0.5"], advertised);
     }
 
