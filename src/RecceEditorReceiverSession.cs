@@ -91,7 +91,7 @@ namespace RecceNotesPcViewerEditor
             Port = port;
             if (sessionId is null)
             {
-                _sessionIdBytes = new byte[16];
+                _sessionIdBytes = new byte[RecceSecureTransportV2.SessionIdBytes];
                 random.Fill(_sessionIdBytes);
                 SessionId = RecceSecureTransportV2.EncodeBase64Url(_sessionIdBytes);
             }
@@ -99,18 +99,18 @@ namespace RecceNotesPcViewerEditor
             {
                 // A supplied session id must decode to exactly 16 bytes, and a supplied pairing
                 // secret below to exactly 32.
-                _sessionIdBytes = RecceSecureTransportV2.DecodeCanonicalBase64Url(sessionId, 16);
+                _sessionIdBytes = RecceSecureTransportV2.DecodeCanonicalBase64Url(sessionId, RecceSecureTransportV2.SessionIdBytes);
                 SessionId = sessionId;
             }
             if (pairingSecret is null)
             {
-                _pairingSecretBytes = new byte[32];
+                _pairingSecretBytes = new byte[RecceSecureTransportV2.PairingSecretBytes];
                 random.Fill(_pairingSecretBytes);
                 PairingSecret = RecceSecureTransportV2.EncodeBase64Url(_pairingSecretBytes);
             }
             else
             {
-                _pairingSecretBytes = RecceSecureTransportV2.DecodeCanonicalBase64Url(pairingSecret, 32);
+                _pairingSecretBytes = RecceSecureTransportV2.DecodeCanonicalBase64Url(pairingSecret, RecceSecureTransportV2.PairingSecretBytes);
                 PairingSecret = pairingSecret;
             }
             // The listener binds every interface, while the pairing link advertises only the
@@ -266,7 +266,7 @@ namespace RecceNotesPcViewerEditor
                 // how many leading bytes match.
                 if (!RecceSecureTransportV2.FixedTimeEquals(challenge.SessionId, _sessionIdBytes))
                     throw new InvalidDataException("Sessão inválida.");
-                serverNonce = new byte[32];
+                serverNonce = new byte[RecceSecureTransportV2.ServerNonceBytes];
                 _random.Fill(serverNonce);
                 var now = _clock.UnixTimeSeconds;
                 // A negative clock or one within 30 of long.MaxValue would give an invalid or
@@ -301,7 +301,7 @@ namespace RecceNotesPcViewerEditor
         private async Task HandleUploadAsync(NetworkStream stream, SimpleHttpRequest request, IDisposable preAuthenticationLease, CancellationToken preAuthenticationCancellation, CancellationToken sessionCancellation)
         {
             if (!HasExactContentType(request, "application/vnd.recce.secure-transfer-v2") ||
-                request.ContentLength < 1 || request.ContentLength > 134218191 ||
+                request.ContentLength < 1 || request.ContentLength > RecceSecureTransportV2.MaxSecureUploadBodyBytes ||
                 ContainsForbiddenLegacyHeader(request.Headers))
             { await WriteShortResponseAsync(stream, 401, "Pedido não autorizado.", preAuthenticationCancellation).ConfigureAwait(false); return; }
 
@@ -358,7 +358,7 @@ namespace RecceNotesPcViewerEditor
                         // exact ciphertext received, so a receipt answers only this body.
                         var ackContext = RecceSecureTransportV2.BuildAckContext(authentication.UploadContext, body);
                         var ackPlaintext = RecceSecureTransportV2.BuildSuccessAckPlaintext(record.PackageSha256);
-                        var ackNonce = new byte[12];
+                        var ackNonce = new byte[RecceSecureTransportV2.AesNonceBytes];
                         _random.Fill(ackNonce);
                         var ackBody = RecceSecureTransportV2.EncryptAckBody(authentication.Keys.AckKey, ackNonce, ackPlaintext, ackContext);
                         try { await WriteResponseAsync(stream, 200, "application/vnd.recce.secure-ack-v2", ackBody, absoluteUpload.Token).ConfigureAwait(false); }
@@ -415,7 +415,7 @@ namespace RecceNotesPcViewerEditor
         {
             var ackContext = RecceSecureTransportV2.BuildAckContext(authentication.UploadContext, uploadBody);
             var plaintext = RecceSecureTransportV2.BuildErrorAckPlaintext(code);
-            var nonce = new byte[12];
+            var nonce = new byte[RecceSecureTransportV2.AesNonceBytes];
             _random.Fill(nonce);
             var ack = RecceSecureTransportV2.EncryptAckBody(authentication.Keys.AckKey, nonce, plaintext, ackContext);
             try { await WriteResponseAsync(stream, statusCode, "application/vnd.recce.secure-ack-v2", ack, cancellationToken).ConfigureAwait(false); }
