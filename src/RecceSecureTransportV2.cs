@@ -504,7 +504,7 @@ internal static class RecceSecureTransportV2
     {
         // A body of 2 bytes is the shortest possible object, "{}". The 2 048-byte cap bounds the
         // parsing work.
-        if (utf8Json is null || utf8Json.Length is < 2 or > 2_048)
+        if (utf8Json is null || utf8Json.Length is < 2 or > RecceEditorReceiverSession.MaxChallengeBodyBytes)
         {
             throw new InvalidDataException("Challenge fora dos limites.");
         }
@@ -568,7 +568,7 @@ internal static class RecceSecureTransportV2
         });
         var bytes = StrictUtf8.GetBytes(json);
         // The same 2 048-byte cap as incoming challenges applies to the response.
-        if (bytes.Length > 2_048)
+        if (bytes.Length > RecceEditorReceiverSession.MaxChallengeBodyBytes)
         {
             throw new InvalidDataException("Resposta de challenge fora dos limites.");
         }
